@@ -1,0 +1,12 @@
+using System.Windows;
+
+namespace CalvaVan
+{
+    /// <summary>
+    /// App.xaml에 대한 상호 작용 논리
+    /// </summary>
+    public partial class App : Application
+    {
+
+    }
+}

@@ -1,0 +1,47 @@
+using System;
+using System.Collections.Generic;
+using System.Windows.Data;
+
+namespace CalvaVan
+{
+    internal class LocalizedTextConverter : IValueConverter
+    {
+        string name;
+        object defaultValue;
+
+        public LocalizedTextConverter(string name, object defaultValue)
+        {
+            this.name = name;
+            this.defaultValue = defaultValue;
+        }
+
+        /// <summary>
+        /// The bound value is ignored. The text always comes from the fixed key given at
+        /// construction. A null or unknown key yields "&lt;???&gt;".
+        /// </summary>
+        public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            object o = null;
+
+            Dictionary<string, string> t = C.Instance.LanguageDataProvider;
+            if (name != null && t.ContainsKey(name))
+            {
+                o = t[name];
+            }
+            else
+            {
+                o = "<???>";
+            }
+
+            return o;
+        }
+
+        /// <summary>
+        /// One-way only: edits in the target are never written back.
+        /// </summary>
+        public object ConvertBack(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
+        {
+            return Binding.DoNothing;
+        }
+    }
+}
