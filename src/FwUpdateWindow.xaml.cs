@@ -8,9 +8,9 @@ namespace CalvaVan
     /// <summary>
     /// Takes the device view's place during a firmware update; MainWindow keeps feeding it status,
     /// log and Poll. A serial update sends the chosen file through FwUpdateTransfer. A background
-    /// update sends the one command cmd_ota=1, after which the device fetches and installs its
-    /// firmware by itself and reports "FW: pos" the same way. After its restart the device names
-    /// the new firmware in a VERSION line (status comp_fwv).
+    /// update sends the one command cmd_ota=1 (in the form of cmd_rst=1), after which the device
+    /// fetches and installs its firmware by itself and reports "FW: pos" the same way. After its
+    /// restart the device names the new firmware in a VERSION line (status comp_fwv).
     /// </summary>
     public partial class FwUpdateWindow : DeviceViewAbstraction
     {
@@ -117,8 +117,9 @@ namespace CalvaVan
             {
                 if (isClosed)
                 {
+                    return 0;
                 }
-                else if (doneTime != null)
+                if (doneTime != null)
                 {
                     if ((DateTime.UtcNow - doneTime.Value).TotalMilliseconds >= 3000)
                     {
