@@ -787,7 +787,7 @@ namespace CalvaVan
                 if (int.TryParse(status["evsrc"], out evsrc))
                 {
                     tbEventSource.SetBinding(TextBlock.TextProperty, Translate.GetBindingValue(evsrc == 0 ? "statusTipRing" : "statusSerial"));
-                    localStatus["evsrc"] = status["evsrc"];
+                    localConfig["evsrc"] = status["evsrc"];
                 }
             }
 

@@ -483,7 +483,7 @@ namespace CalvaVan {
                 int intVal;
                 if (int.TryParse(status["evsrc"], out intVal)) {
                     tbEventSource.SetBinding(TextBlock.TextProperty, Translate.GetBindingValue((intVal != 0) ? "statusSerial" : "statusTipRing"));
-                    localStatus["evsrc"] = status["evsrc"];
+                    localConfig["evsrc"] = status["evsrc"];
                 }
             }
 

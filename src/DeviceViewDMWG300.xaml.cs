@@ -155,7 +155,7 @@ namespace CalvaVan
             }
 
             //Gate Control
-            UpdateConfigControl(cbCtrlAllEN, config, "ctrlAllEN");
+            UpdateConfigLocal(cbCtrlAllEN, config, "ctrlAllEN");
 
             // The phone number list is only written back when one was received or loaded earlier.
             // This keeps a device whose list was never read (or was too long to show) from having
@@ -744,7 +744,7 @@ namespace CalvaVan
             }
 
             //Gate Control
-            UpdateConfigLocal(cbCtrlAllEN, config, "ctrlAllEN");
+            UpdateConfigControl(cbCtrlAllEN, config, "ctrlAllEN");
 
             if (config.ContainsKey("pnrs"))
             {

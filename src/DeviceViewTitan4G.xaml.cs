@@ -557,6 +557,8 @@ namespace CalvaVan
                 }
                 localStatus["tmp"] = status["tmp"];
             }
+            // Together with IsConfigReceived, this flag gates the one-shot rapid config in Poll.
+            IsStatusReceived = true;
         }
 
         private void CheckAddButton()
@@ -816,6 +818,7 @@ namespace CalvaVan
                 IsAllowChangeUpdateConfigFlag = false;
                 OnConfigInternal(config);
                 IsAllowChangeUpdateConfigFlag = true;
+                IsConfigReceived = true;
             }
         }
 

@@ -516,6 +516,7 @@ namespace CalvaVan
                     tbVoltage.Text = "-";
                 localStatus["batt"] = status["batt"]; // save for Closed block
             }
+            UpdateStatusControl(null, status, "r1");
             UpdateStatusControl(tbDateTime, status, "time");
         }
 

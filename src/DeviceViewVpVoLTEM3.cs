@@ -601,12 +601,12 @@ namespace CalvaVan
                     FillPhoneNumberSettings(pList.Count > 2 ? pList[2] : null, tbVpPhonePhoneNumber3, tbVpPhoneAck3, tbVpPhoneSmsFw3);
                     FillPhoneNumberSettings(pList.Count > 3 ? pList[3] : null, tbVpPhonePhoneNumber4, tbVpPhoneAck4, tbVpPhoneSmsFw4);
                 }
-
-                UpdateConfigControl(tbPINCode, config, "pin");
-                UpdateConfigControl(tbGPRSAPN, config, "apn");
-                UpdateConfigControl(tbAPNUser, config, "apnun");
-                UpdateConfigControl(tbAPNPass, config, "apnpw");
             }
+
+            UpdateConfigControl(tbPINCode, config, "pin");
+            UpdateConfigControl(tbGPRSAPN, config, "apn");
+            UpdateConfigControl(tbAPNUser, config, "apnun");
+            UpdateConfigControl(tbAPNPass, config, "apnpw");
 
             if (config.ContainsKey("pnrsi")) // Phone number notification settings
             {

@@ -823,7 +823,7 @@ namespace CalvaVan
                 {
                     // An event source of 0 shows tip/ring, and any other value shows serial.
                     tbEventSource.SetBinding(TextBlock.TextProperty, Translate.GetBindingValue(t == 0 ? "statusTipRing" : "statusSerial"));
-                    localStatus["evsrc"] = status["evsrc"];
+                    localConfig["evsrc"] = status["evsrc"];
                 }
             }
 

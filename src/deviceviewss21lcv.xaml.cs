@@ -701,6 +701,7 @@ namespace CalvaVan
             }
             UpdateConfigControl(null, config, "pw_ch");
             UpdateConfigControl(null, config, "sia_ch");
+            UpdateConfigControl(null, config, "o1st");
         }
 
         public override void OnConfig(Dictionary<string, string> config)
