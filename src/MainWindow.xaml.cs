@@ -363,20 +363,20 @@ namespace CalvaVan
                                                 // DeviceViewWifiVampire.
                                                 if ((hwCode & 256) == 0)
                                                 {
-                                                    deviceViewType = typeof(DeviceViewWifi);
+                                                    deviceViewType = typeof(DeviceViewIOWifi);
                                                 }
                                                 else
                                                 {
-                                                    deviceViewType = typeof(DeviceViewWifiVampire);
+                                                    deviceViewType = typeof(DeviceViewIOWifi);
                                                 }
                                             }
                                             else if (Helper.isProductSingularW2G(product) || Helper.isProductSingularW3G(product) || Helper.isProductSingularW4G(product))
                                             {
-                                                deviceViewType = typeof(DeviceViewWxG);
+                                                deviceViewType = typeof(DeviceViewDCom);
                                             }
                                             else if (Helper.isProductSingularW4GI2(product))
                                             {
-                                                deviceViewType = typeof(DeviceViewWxGI2);
+                                                deviceViewType = typeof(DeviceViewDCom);
                                             }
                                             else if (Helper.isProductIntercomGSM(product))
                                             {
@@ -404,19 +404,19 @@ namespace CalvaVan
                                             }
                                             else if (Helper.isProductSsGPRS(product))
                                             {
-                                                deviceViewType = typeof(DeviceViewSsGprs);
+                                                deviceViewType = typeof(DeviceViewSsGsm);
                                             }
                                             else if (Helper.isProductTS(product))
                                             {
-                                                deviceViewType = typeof(DeviceViewTS);
+                                                deviceViewType = typeof(DeviceViewSsGsm);
                                             }
                                             else if (Helper.isProductTSWifi(product))
                                             {
-                                                deviceViewType = typeof(DeviceViewTSWifi);
+                                                deviceViewType = typeof(DeviceViewIOWifi);
                                             }
                                             else if (Helper.isProductTSWxG(product))
                                             {
-                                                deviceViewType = typeof(DeviceViewTSWxG);
+                                                deviceViewType = typeof(DeviceViewSsGsm);
                                             }
                                             else if (Helper.isProductVpGSM(product) || Helper.isProductVpVoLTE(product))
                                             {
@@ -428,15 +428,15 @@ namespace CalvaVan
                                             }
                                             else if (Helper.isProduct2G(product) || Helper.isProduct4G(product))
                                             {
-                                                deviceViewType = typeof(DeviceViewSC4G);
+                                                deviceViewType = typeof(DeviceViewDCom);
                                             }
                                             else if (Helper.isProduct2GP(product) || Helper.isProduct4GP(product))
                                             {
-                                                deviceViewType = typeof(DeviceViewSC4GP);
+                                                deviceViewType = typeof(DeviceViewDCom);
                                             }
                                             else if (Helper.isProduct4GDS(product))
                                             {
-                                                deviceViewType = typeof(DeviceViewSC4GDS);
+                                                deviceViewType = typeof(DeviceViewDCom);
                                             }
                                             else if (Helper.isProductIOWifi(product))
                                             {
@@ -444,23 +444,23 @@ namespace CalvaVan
                                             }
                                             else if (Helper.isProductIOWxG(product))
                                             {
-                                                deviceViewType = typeof(DeviceViewIOWxG);
+                                                deviceViewType = typeof(DeviceViewIOWifi);
                                             }
                                             else if (Helper.isProductI8WxG(product))
                                             {
-                                                deviceViewType = typeof(DeviceViewI8WxG);
+                                                deviceViewType = typeof(DeviceViewIrr8Wifi);
                                             }
                                             else if (Helper.isProductEntrySysWifi(product))
                                             {
-                                                deviceViewType = typeof(DeviceViewEntrySys);
+                                                deviceViewType = typeof(DeviceViewTitan4G);
                                             }
                                             else if (Helper.isProductLancomP(product))
                                             {
-                                                deviceViewType = typeof(DeviceViewLancomP);
+                                                deviceViewType = typeof(DeviceViewDComLan);
                                             }
                                             else if (Helper.isProductVpGPRS(product) || Helper.isProductVpGPRS4G(product))
                                             {
-                                                deviceViewType = typeof(DeviceViewVpGprs);
+                                                deviceViewType = typeof(DeviceViewVpGsm);
                                             }
                                             else if (Helper.isProductIrr8Wifi(product))
                                             {
@@ -468,23 +468,23 @@ namespace CalvaVan
                                             }
                                             else if (Helper.isProductSIPxG(product))
                                             {
-                                                deviceViewType = typeof(DeviceViewSIPxG);
+                                                deviceViewType = typeof(DeviceViewVpVolteM3);
                                             }
                                             else if (Helper.isProductTestVolte(product))
                                             {
-                                                deviceViewType = typeof(DeviceViewTestVolte);
+                                                deviceViewType = typeof(DeviceViewVpGsm);
                                             }
                                             else if (Helper.isProductDM300(product) || Helper.isProductDMW4GM2(product))
                                             {
-                                                deviceViewType = typeof(DeviceViewDM300);
+                                                deviceViewType = typeof(DeviceViewDMWG300);
                                             }
                                             else if (Helper.isProductDMW300_xG(product))
                                             {
-                                                deviceViewType = typeof(DeviceViewDMW300);
+                                                deviceViewType = typeof(DeviceViewDMWG300);
                                             }
                                             else if (Helper.isProductDMLife(product))
                                             {
-                                                deviceViewType = typeof(DeviceViewDMLife);
+                                                deviceViewType = typeof(DeviceViewDMWG300);
                                             }
                                             else if (Helper.isProductDMWG300(product))
                                             {
@@ -504,7 +504,7 @@ namespace CalvaVan
                                             }
                                             else if (Helper.isProductSL4G(product))
                                             {
-                                                deviceViewType = typeof(DeviceViewSuperLink4G);
+                                                deviceViewType = typeof(DeviceViewFireLink);
                                             }
                                             else if (Helper.isProductFL_L2(product) || Helper.isProductFL_L2E(product))
                                             {
