@@ -88,8 +88,8 @@ namespace CalvaVan
         private static readonly Regex versionFormat = new Regex(@"^v(\d{1,9})\.(\d{1,9})\.(\d{1,9})$");
 
         /// <summary>
-        /// The oldest firmware the program accepts. It is the lowest version any view gates a
-        /// feature on: the code knows no older firmware, so none older is taken on.
+        /// The oldest firmware the program accepts: the lowest version a view gates a feature on
+        /// (v1.15.284, phone setup). The code names no older firmware, so none older is taken on.
         /// </summary>
         public static string GetSupportedVersion()
         {
@@ -202,26 +202,28 @@ namespace CalvaVan
         }
 
         /// <summary>
-        /// G.711 µ-law code of a 16-bit sample.
+        /// G.711 µ-law code of a 16-bit sample, as the reference coder makes it from the top 14 bits.
         /// </summary>
         public static byte G711_UlawEncode(short pcm)
         {
-            const int bias = 0x84;
-            const int clip = 32635;
-            int sign = (pcm >> 8) & 0x80;
-            int sample = sign != 0 ? -pcm : pcm;
-            if (sample > clip)
+            int value = pcm >> 2;
+            int mask = 0xFF;
+            if (value < 0)
             {
-                sample = clip;
+                value = -value;
+                mask = 0x7F;
             }
-            sample += bias;
-            int exponent = 7;
-            for (int mask = 0x4000; (sample & mask) == 0 && exponent > 0; mask >>= 1)
+            value = Math.Min(value, 8159) + (0x84 >> 2);
+            int segment = 0;
+            while (segment < 8 && value >= (0x40 << segment))
             {
-                exponent--;
+                segment++;
             }
-            int mantissa = (sample >> (exponent + 3)) & 0x0F;
-            return (byte)~(sign | (exponent << 4) | mantissa);
+            if (segment == 8)
+            {
+                return (byte)(0x7F ^ mask);
+            }
+            return (byte)(((segment << 4) | ((value >> (segment + 1)) & 0x0F)) ^ mask);
         }
 
         /// <summary>
