@@ -85,7 +85,7 @@ namespace CalvaVan
         public static int[] inputSensitivityLimits = { 10, 50, 100, 200, 500, 1000, 2000, 5000 };
         public static string[] parityValues = { "NONE", "ODD", "EVEN" };
 
-        private static readonly Regex versionFormat = new Regex(@"^v(\d{1,9})\.(\d{1,9})\.(\d{1,9})$");
+        private static readonly Regex versionFormat = new Regex(@"^v([0-9]{1,9})\.([0-9]{1,9})\.([0-9]{1,9})$");
 
         /// <summary>
         /// The oldest firmware the program accepts: the lowest version a view gates a feature on
