@@ -35,12 +35,12 @@ namespace CalvaVan
             {
                 return false;
             }
-            if (!IsNewerVersion(newest, appVersion))
+            if (!IsNewerAppVersion(newest, appVersion))
             {
                 return false;
             }
             // The question is in a method of its own, so nothing before it loads a WPF type.
-            if (!(askUpdate != null ? askUpdate(newest) : AskUser(dispatcher, newest)))
+            if (!(askUpdate != null ? askUpdate(newest) : AskUserToUpdate(dispatcher, newest)))
             {
                 return false;
             }
@@ -88,13 +88,13 @@ namespace CalvaVan
         }
 
         /// <summary>True when version ("v3.10") is newer than current ("v3.09"), each dotted part compared as a number.</summary>
-        private static bool IsNewerVersion(string version, string current)
+        private static bool IsNewerAppVersion(string version, string current)
         {
             Version a, b;
             return Version.TryParse(version.TrimStart('v'), out a) && Version.TryParse(current.TrimStart('v'), out b) && a > b;
         }
 
-        private static bool AskUser(System.Windows.Threading.Dispatcher dispatcher, string version)
+        private static bool AskUserToUpdate(System.Windows.Threading.Dispatcher dispatcher, string version)
         {
             return dispatcher.Invoke(() => System.Windows.MessageBox.Show("Version " + version + " is available. Install it now?",
                 "CalvaVan", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question) == System.Windows.MessageBoxResult.Yes);
