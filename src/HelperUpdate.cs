@@ -96,7 +96,7 @@ namespace CalvaVan
 
         private static bool AskUserToUpdate(System.Windows.Threading.Dispatcher dispatcher, string version)
         {
-            return dispatcher.Invoke(() => System.Windows.MessageBox.Show("Version " + version + " is available. Install it now?",
+            return dispatcher.Invoke(() => System.Windows.MessageBox.Show(String.Format(Translate.GetValue("msgUpdateAvailable"), version),
                 "CalvaVan", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question) == System.Windows.MessageBoxResult.Yes);
         }
     }
