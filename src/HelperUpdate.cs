@@ -96,8 +96,8 @@ namespace CalvaVan
 
         private static bool AskUserToUpdate(System.Windows.Threading.Dispatcher dispatcher, string version)
         {
-            return dispatcher.Invoke(() => System.Windows.MessageBox.Show(String.Format(Translate.GetValue("msgUpdateAvailable"), version),
-                "CalvaVan", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question) == System.Windows.MessageBoxResult.Yes);
+            string question = String.Format(Translate.GetValue("msgUpdateAvailable"), version);
+            return dispatcher.Invoke(() => System.Windows.MessageBox.Show(question, "CalvaVan", System.Windows.MessageBoxButton.YesNo, System.Windows.MessageBoxImage.Question) == System.Windows.MessageBoxResult.Yes);
         }
     }
 }
