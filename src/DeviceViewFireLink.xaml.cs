@@ -907,7 +907,7 @@ namespace CalvaVan
             wifiSetupDialog = new WifiSetupWindow(config);
             // Data sent from inside the dialog (such as scans) goes straight to the device. The
             // field is cleared afterwards, so scan results are dropped once the dialog closes.
-            wifiSetupDialog.SendDataEvent += (cfg, isUDP) => { OnSendData(this, cfg, isUDP); };
+            wifiSetupDialog.SendDataEvent += (cfg, isUDP) => { return OnSendData(this, cfg, isUDP); };
             if (wifiSetupDialog.ShowDialog() == true)
             {
                 Dictionary<string, string> cfg = new Dictionary<string, string>();

@@ -90,7 +90,7 @@ namespace CalvaVan
 
             UpdateConfigLocal(cbSerialBaudRate, config, "serBR", checkLimits: Helper.baudRateLimits);
             UpdateConfigLocal(cbSerialDataBits, config, "serDB", checkLimits: Helper.dataBitLimits);
-            UpdateConfigLocal(cbSerialParity, config, "serPar", checkValues: Helper.parityValues);
+            UpdateConfigLocal(cbSerialParity, config, "serPar", values: Helper.parityValues);
             UpdateConfigLocal(cbSerialStopBit, config, "serSB", checkLimits: Helper.stopBitLimits);
 
             UpdateConfigLocal(tbBatteryLow, config, "cidBatt");
@@ -588,7 +588,7 @@ namespace CalvaVan
 
             UpdateConfigControl(cbSerialBaudRate, config, "serBR", checkLimits: Helper.baudRateLimits);
             UpdateConfigControl(cbSerialDataBits, config, "serDB", checkLimits: Helper.dataBitLimits);
-            UpdateConfigControl(cbSerialParity, config, "serPar", checkValues: Helper.parityValues);
+            UpdateConfigControl(cbSerialParity, config, "serPar", values: Helper.parityValues);
             UpdateConfigControl(cbSerialStopBit, config, "serSB", checkLimits: Helper.stopBitLimits);
 
             UpdateConfigControl(tbBatteryLow, config, "cidBatt");

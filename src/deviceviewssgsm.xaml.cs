@@ -207,11 +207,11 @@ namespace CalvaVan
 
             if (dlg.ShowDialog() == true)
             {
-                FileConfig fileConfig = LoadConfig(dlg.FileName);
+                FileConfig fileConfig = Helper.LoadConfig(dlg.FileName);
                 if (fileConfig != null && isNameSsGsm(fileConfig.deviceType) && fileConfig.config != null)
                     OnConfig(fileConfig.config);
                 else
-                    MessageBox.Show(GetValue("msgOpenError"));
+                    MessageBox.Show(Translate.GetValue("msgOpenError"));
             }
         }
 
@@ -438,7 +438,7 @@ namespace CalvaVan
                     localStatus["modOp"] = operatorName;
                 }
                 if (type == 1)
-                    res = GetValue("statusDconnConnecting");
+                    res = Translate.GetValue("statusDconnConnecting");
                 else if (type == 2)
                 {
                     if (status.ContainsKey("dtype"))
