@@ -146,9 +146,21 @@ namespace CalvaVan
                 case ComboBox comboBox:
                     var table = ComboTable(comboBox, checkLimits, values);
                     int index = comboBox.SelectedIndex;
-                    if (index >= 0)
+                    if (index < 0)
                     {
-                        value = isConfigUsesIndex ? index.ToString() : table != null ? (index < table.Length ? table[index] : null) : ItemText(comboBox.SelectedItem);
+                        break;
+                    }
+                    if (isConfigUsesIndex)
+                    {
+                        value = index.ToString();
+                    }
+                    else if (table != null)
+                    {
+                        value = index < table.Length ? table[index] : null;
+                    }
+                    else
+                    {
+                        value = ItemText(comboBox.SelectedItem);
                     }
                     break;
             }
