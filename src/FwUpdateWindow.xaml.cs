@@ -31,6 +31,8 @@ namespace CalvaVan
         {
             InitializeComponent();
             this.updateType = updateType;
+            Product = product;
+            Version = version;
             // No config is asked for while the update runs.
             IsAllowUpdateConfig = false;
             tbFwDevice.Text = product + " " + version;
@@ -39,7 +41,7 @@ namespace CalvaVan
                 transfer = FwUpdateTransfer.FromFile(filename);
                 if (transfer == null)
                 {
-                    tbFwState.Text = "Cannot read the firmware file, or it is empty: " + filename;
+                    tbFwState.Text = string.Format(Translate.GetValue("msgFwFileError"), filename);
                 }
             }
         }
@@ -65,7 +67,7 @@ namespace CalvaVan
                 OnSendData(this, data);
             }
             pbFwUpdate.Value = transfer.Percent;
-            tbFwState.Text = transfer.IsSent ? "Waiting for the device to restart" : string.Format("Sending firmware: {0} %", transfer.Percent);
+            tbFwState.Text = transfer.IsSent ? Translate.GetValue("txtFwRestarting") : string.Format(Translate.GetValue("txtFwSending"), transfer.Percent);
         }
 
         public override void OnLog(string log)
@@ -82,13 +84,16 @@ namespace CalvaVan
             {
                 return;
             }
-            // A VERSION line counts only once the whole file is out, or for a background update.
-            if (status.ContainsKey("comp_fwv") && (transfer == null || transfer.IsSent))
+            // The new firmware is named by a VERSION line, or by a status fwv other than the one the
+            // update started from; either counts only once the whole file is out, or for a
+            // background update.
+            string newVersion = status.ContainsKey("comp_fwv") ? status["comp_fwv"] : (status.ContainsKey("fwv") && status["fwv"] != version ? status["fwv"] : null);
+            if (newVersion != null && (transfer == null || transfer.IsSent))
             {
                 doneTime = DateTime.UtcNow;
                 pbFwUpdate.IsIndeterminate = false;
                 pbFwUpdate.Value = 100;
-                tbFwState.Text = "New firmware: " + status["comp_fwv"];
+                tbFwState.Text = string.Format(Translate.GetValue("txtFwNewFirmware"), newVersion);
             }
             else if (status.ContainsKey("fwPos") && int.TryParse(status["fwPos"], out int pos))
             {
@@ -98,7 +103,7 @@ namespace CalvaVan
                 }
                 else
                 {
-                    tbFwState.Text = "Background update: " + pos;
+                    tbFwState.Text = string.Format(Translate.GetValue("txtFwOtaProgress"), pos);
                 }
             }
         }
@@ -133,7 +138,7 @@ namespace CalvaVan
                         isStarted = true;
                         OnSendData(this, new Dictionary<string, string> { ["cmd_ota"] = "1" });
                         pbFwUpdate.IsIndeterminate = true;
-                        tbFwState.Text = "Background update started";
+                        tbFwState.Text = Translate.GetValue("txtFwOtaStarted");
                     }
                 }
                 else if (transfer != null)

@@ -1071,6 +1071,8 @@ namespace CalvaVan
         private void DevView_FirmwareUpdateRequestEvent(string product, string version, FwUpdateSetupWindow.UpdateType updateType, string filename)
         {
             FwUpdateWindow fuw = new FwUpdateWindow(product, version, updateType, filename);
+            // The update's setups carry the password the user gave in the device view.
+            fuw.DevicePassword = (DevView as DeviceViewAbstraction)?.DevicePassword;
             fuw.DisconnectEvent += DevView_DisconnectEvent;
             SetScreenSizeAndCenter(fuw.GetViewWidth(), fuw.GetViewHeight());
             fuw.SendDataEvent += new DeviceViewAbstraction.SendDataEventHandler(DevView_SendDataEvent);
@@ -1088,7 +1090,18 @@ namespace CalvaVan
         private void DevView_DisconnectEvent(bool isReconnect)
         {
             ConnectPage.Visibility = Visibility.Visible;
+            ConnectPage.IsEnabled = true;
             DevViewContainer.Children.Clear();
+            // The update's port is closed, so the reconnect below opens it anew and the restarted
+            // device gets a new view.
+            DevView = null;
+            try
+            {
+                serialPort?.Close();
+            }
+            catch (Exception) { }
+            serialPort = null;
+            SetScreenSizeAndCenter(500, 260);
             if (isReconnect)
             {
                 // Reconnects only if a port is selected after the refresh, which enables the
