@@ -110,7 +110,23 @@ namespace Xceed.Wpf.Toolkit
         protected abstract T Add(T value, int steps);
 
         /// <summary>The value kept between Minimum and Maximum (an unset bound does not limit).</summary>
-        protected abstract T Clamp(T value);
+        private T Clamp(T value)
+        {
+            var comparer = System.Collections.Generic.Comparer<T>.Default;
+            if (value == null)
+            {
+                return value;
+            }
+            if (Minimum != null && comparer.Compare(value, Minimum) < 0)
+            {
+                return Minimum;
+            }
+            if (Maximum != null && comparer.Compare(value, Maximum) > 0)
+            {
+                return Maximum;
+            }
+            return value;
+        }
 
         private void Step(int steps)
         {
@@ -204,18 +220,6 @@ namespace Xceed.Wpf.Toolkit
         {
             return (value ?? Minimum ?? 0) + (value.HasValue ? steps * (Increment ?? 1) : 0);
         }
-
-        protected override int? Clamp(int? value)
-        {
-            if (!value.HasValue)
-            {
-                return value;
-            }
-            int v = value.Value;
-            if (Minimum.HasValue && v < Minimum.Value) v = Minimum.Value;
-            if (Maximum.HasValue && v > Maximum.Value) v = Maximum.Value;
-            return v;
-        }
     }
 
     public class DecimalUpDown : NumericUpDown<decimal?>
@@ -241,18 +245,6 @@ namespace Xceed.Wpf.Toolkit
         protected override decimal? Add(decimal? value, int steps)
         {
             return (value ?? Minimum ?? 0m) + (value.HasValue ? steps * (Increment ?? 1m) : 0m);
-        }
-
-        protected override decimal? Clamp(decimal? value)
-        {
-            if (!value.HasValue)
-            {
-                return value;
-            }
-            decimal v = value.Value;
-            if (Minimum.HasValue && v < Minimum.Value) v = Minimum.Value;
-            if (Maximum.HasValue && v > Maximum.Value) v = Maximum.Value;
-            return v;
         }
     }
 
@@ -292,13 +284,6 @@ namespace Xceed.Wpf.Toolkit
         protected override DateTime? Add(DateTime? value, int steps)
         {
             return (value ?? DateTime.Today).AddMinutes(value.HasValue ? steps : 0);
-        }
-
-        protected override DateTime? Clamp(DateTime? value)
-        {
-            if (value.HasValue && Minimum.HasValue && value < Minimum) return Minimum;
-            if (value.HasValue && Maximum.HasValue && value > Maximum) return Maximum;
-            return value;
         }
     }
 }
