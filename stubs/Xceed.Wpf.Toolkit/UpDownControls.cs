@@ -194,6 +194,12 @@ namespace Xceed.Wpf.Toolkit
             get { return (string)GetValue(FormatStringProperty); }
             set { SetValue(FormatStringProperty, value); }
         }
+
+        /// <summary>The number in FormatString; an empty value gives an empty text.</summary>
+        protected override string FormatValue(T value)
+        {
+            return value is IFormattable number ? number.ToString(FormatString, CultureInfo.CurrentCulture) : "";
+        }
     }
 
     public class IntegerUpDown : NumericUpDown<int?>
@@ -209,11 +215,6 @@ namespace Xceed.Wpf.Toolkit
             bool ok = int.TryParse(text.Trim(), NumberStyles.Integer, CultureInfo.CurrentCulture, out v);
             value = v;
             return ok;
-        }
-
-        protected override string FormatValue(int? value)
-        {
-            return value.HasValue ? value.Value.ToString(FormatString, CultureInfo.CurrentCulture) : "";
         }
 
         protected override int? Add(int? value, int steps)
@@ -235,11 +236,6 @@ namespace Xceed.Wpf.Toolkit
             bool ok = decimal.TryParse(text.Trim(), NumberStyles.Number, CultureInfo.CurrentCulture, out v);
             value = v;
             return ok;
-        }
-
-        protected override string FormatValue(decimal? value)
-        {
-            return value.HasValue ? value.Value.ToString(FormatString, CultureInfo.CurrentCulture) : "";
         }
 
         protected override decimal? Add(decimal? value, int steps)
