@@ -61,6 +61,7 @@ namespace CalvaVan
 
             FixOEM();
             SetProgButton(false, false);
+            PhoneNumberUpdateState = 0;
 
             if (!Helper.IsSupportedVersion(version, "v2.4.618"))
             {
