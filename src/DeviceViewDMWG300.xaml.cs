@@ -1024,9 +1024,9 @@ namespace CalvaVan
 
                 // resize window with the additional mqtt config row 
                 FrameworkElement fe = this;
-                // The window is assumed to sit exactly four Parent levels above this view. A
-                // different nesting would resize the wrong element or fail the cast.
-                for (int i = 0; i < 4; ++i)
+                // The window sits three Parent levels above this view (DevViewContainer, its Grid,
+                // the window). A different nesting would resize the wrong element or fail the cast.
+                for (int i = 0; i < 3; ++i)
                 {
                     fe = (FrameworkElement)fe.Parent;
                 }
