@@ -1379,16 +1379,19 @@ namespace CalvaVan
             // With "open for all callers" checked, the per-caller list cannot be edited. A null
             // (indeterminate) state counts as unchecked.
             gridDcIdList.IsEnabled = !(cbCtrlAllEN.IsChecked ?? false);
+            All_TextChanged(sender, null);
         }
 
 
         private void cbCtrlAllEN_Unchecked(object sender, RoutedEventArgs e)
         {
             gridDcIdList.IsEnabled = !(cbCtrlAllEN.IsChecked ?? false);
+            All_TextChanged(sender, null);
         }
 
         private void cbRfIdFormat_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            All_TextChanged(sender, null);
         }
     }
 }
