@@ -41,7 +41,7 @@ namespace CalvaVan
         protected int oemCode;
         protected Dictionary<string, string> localStatus = new Dictionary<string, string>();
         protected Dictionary<string, string> localConfig = new Dictionary<string, string>();
-        protected bool isDevicePasswordOK;
+        protected bool isDevicePasswordOK = !Helper.isSupportsPassword;
         protected bool isDeviceLocked;
         protected DateTime? loadConfigTime;
         protected Image _logoImage;
@@ -120,8 +120,8 @@ namespace CalvaVan
 
         /// <summary>
         /// Writes the control's value into config[key]. A combo gives its selected text, its index when
-        /// isConfigUsesIndex is true, or the entry of checkLimits or values at its index; a combo with
-        /// nothing selected writes nothing. A check box gives "1" or "0".
+        /// isConfigUsesIndex is true (-1 when nothing is selected), or the entry of checkLimits or values
+        /// at its index; otherwise a combo with nothing selected writes nothing. A check box gives "1" or "0".
         /// </summary>
         protected void UpdateConfigLocal(FrameworkElement control, Dictionary<string, string> config, string key, bool isConfigUsesIndex = false, int[] checkLimits = null, string[] values = null)
         {
@@ -146,7 +146,7 @@ namespace CalvaVan
                 case ComboBox comboBox:
                     var table = ComboTable(comboBox, checkLimits, values);
                     int index = comboBox.SelectedIndex;
-                    if (index < 0)
+                    if (index < 0 && !isConfigUsesIndex)
                     {
                         break;
                     }
