@@ -97,7 +97,7 @@ namespace CalvaVan
 
             foreach (char ch in value)
             {
-                if ((ch > 127) || (ch == ',') || (ch == ';'))
+                if ((ch > 127) || (ch == ',') || (ch == ';') || (ch == '\\'))
                 {
                     builder.Append("\\u" + ((int)ch).ToString("x4"));
                 }
@@ -112,7 +112,7 @@ namespace CalvaVan
 
         static string DecodeString(string value)
         {
-            return Regex.Replace(value, @"\\u(?<Value>[a-zA-Z0-9]{4})", m => {
+            return Regex.Replace(value, @"\\u(?<Value>[0-9a-fA-F]{4})", m => {
                 return ((char)int.Parse(m.Groups["Value"].Value,
                             System.Globalization.NumberStyles.HexNumber)).ToString();
             });

@@ -171,14 +171,14 @@ namespace CalvaVan
         }
 
         /// <summary>
-        /// Writes characters above 127, ',' and ';' as \uXXXX, so they pass the device's lists.
+        /// Writes characters above 127, ',', ';' and '\' as \uXXXX, so they pass the device's lists.
         /// </summary>
         public static string EncodeString(string value)
         {
             StringBuilder builder = new StringBuilder();
             foreach (char ch in value)
             {
-                if ((ch > 127) || (ch == ',') || (ch == ';'))
+                if ((ch > 127) || (ch == ',') || (ch == ';') || (ch == '\\'))
                 {
                     builder.Append("\\u" + ((int)ch).ToString("x4"));
                 }
@@ -195,7 +195,7 @@ namespace CalvaVan
         /// </summary>
         public static string DecodeString(string value)
         {
-            return Regex.Replace(value, @"\\u(?<Value>[a-zA-Z0-9]{4})", m =>
+            return Regex.Replace(value, @"\\u(?<Value>[0-9a-fA-F]{4})", m =>
             {
                 return ((char)int.Parse(m.Groups["Value"].Value, NumberStyles.HexNumber)).ToString();
             });

@@ -141,6 +141,7 @@ namespace CalvaVan.Tests
 
             Assert.Equal("Zo\\u00eb\\u002c a\\u003bb \\u0151", encoded);
             Assert.Equal(text, Helper.DecodeString(encoded));
+            Assert.Equal(@"C:\users\u0041", Helper.DecodeString(Helper.EncodeString(@"C:\users\u0041")));
         }
 
         [Theory]
