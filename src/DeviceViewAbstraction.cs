@@ -96,6 +96,22 @@ namespace CalvaVan
         }
 
         /// <summary>
+        /// The end of SetProgButton's 3 s wait after programming: allows device config again, on
+        /// the UI thread, unless an edit made during the wait has marked the Program button red.
+        /// </summary>
+        protected void AllowUpdateConfigUnlessEdited(Control progButton)
+        {
+            Dispatcher.Invoke(() =>
+            {
+                if (progButton.Background != System.Windows.Media.Brushes.Red)
+                {
+                    IsAllowUpdateConfig = true;
+                    IsAllowChangeUpdateConfigFlag = true;
+                }
+            });
+        }
+
+        /// <summary>
         /// Shows the product name and, when the build carries one, the OEM logo.
         /// </summary>
         protected void FixOEM()

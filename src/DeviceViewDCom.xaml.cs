@@ -306,8 +306,7 @@ namespace CalvaVan
 
                         if (allowChange)
                         {
-                            IsAllowUpdateConfig = true;
-                            IsAllowChangeUpdateConfigFlag = true;
+                            AllowUpdateConfigUnlessEdited(btnProg);
                         }
                     });
                 }

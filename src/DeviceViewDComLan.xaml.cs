@@ -256,8 +256,7 @@ namespace CalvaVan {
                             isChange = (DateTime.UtcNow - loadConfigTime)?.TotalMilliseconds > 3000;
                         }
                         if (isChange) {
-                            IsAllowUpdateConfig = true;
-                            IsAllowChangeUpdateConfigFlag = true;
+                            AllowUpdateConfigUnlessEdited(btnProg);
                         }
                     });
                 }

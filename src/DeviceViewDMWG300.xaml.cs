@@ -343,8 +343,7 @@ namespace CalvaVan
                         }
                         if (isPause)
                         {
-                            IsAllowUpdateConfig = true;
-                            IsAllowChangeUpdateConfigFlag = true; 
+                            AllowUpdateConfigUnlessEdited(btnProg);
                         }
                     });
                 }

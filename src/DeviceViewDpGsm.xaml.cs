@@ -262,8 +262,7 @@ namespace CalvaVan
                         }
                         if (isFlagOk)
                         {
-                            IsAllowUpdateConfig = true;
-                            IsAllowChangeUpdateConfigFlag = true;
+                            AllowUpdateConfigUnlessEdited(btnProg);
                         }
                     });
                 }

@@ -256,8 +256,8 @@ namespace CalvaVan
                 if (isChangeFlag)
                 {
                     // Runs on a worker thread so the 3-second wait does not block the UI. The two
-                    // flags are set only if the last file load was more than 3 seconds ago. If
-                    // loadConfigTime is null, the update is always allowed.
+                    // flags are set only if the last file load was more than 3 seconds ago (or there was
+                    // none) and no edit has marked the button again.
                     new TaskFactory().StartNew(() =>
                     {
                         System.Threading.Thread.Sleep(3000);
@@ -271,8 +271,7 @@ namespace CalvaVan
                         }
                         if (isAllow)
                         {
-                            IsAllowUpdateConfig = true;
-                            IsAllowChangeUpdateConfigFlag = true;
+                            AllowUpdateConfigUnlessEdited(btnProg);
                         }
                     });
                 }

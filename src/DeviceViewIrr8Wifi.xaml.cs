@@ -209,14 +209,13 @@ namespace CalvaVan
                         Thread.Sleep(3000);
                         var timeSinceLoadConfig = true;
                         if( loadConfigTime != null ) {
-                            // loadConfigTime is nullable; with no load recorded the re-enable
-                            // always happens.
+                            // loadConfigTime is nullable; with no load recorded only a new edit
+                            // keeps updates blocked.
                             timeSinceLoadConfig = ((DateTime.UtcNow) - (loadConfigTime)).Value.TotalMilliseconds > 3000;
                         }
                         if (timeSinceLoadConfig)
                         {
-                            IsAllowUpdateConfig = true;
-                            IsAllowChangeUpdateConfigFlag = true;
+                            AllowUpdateConfigUnlessEdited(btnProg);
                         }
                     });
                 }

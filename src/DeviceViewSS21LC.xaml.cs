@@ -82,13 +82,13 @@ namespace CalvaVan
                 if (isChangeFlag)
                 {
                     // Runs on a pool thread. Config pushes that arrive within 3 seconds after
-                    // programming are still ignored. After that, both flags are set true again.
+                    // programming are still ignored. After that, both flags are set true again, unless
+                    // an edit during the wait marked the button again.
                     new TaskFactory().StartNew(() =>
                     {
                         System.Threading.Thread.Sleep(3000);
 
-                        IsAllowUpdateConfig = true;
-                        IsAllowChangeUpdateConfigFlag = true;
+                        AllowUpdateConfigUnlessEdited(btnProg);
                     });
                 }
             }

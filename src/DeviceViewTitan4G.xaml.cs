@@ -259,8 +259,7 @@ namespace CalvaVan
 
                         if (loadConfigTime == null || DateTime.UtcNow - loadConfigTime > TimeSpan.FromMilliseconds(3000))
                         {
-                            IsAllowUpdateConfig = true;
-                            IsAllowChangeUpdateConfigFlag = true;
+                            AllowUpdateConfigUnlessEdited(btnProg);
                         }
 
                     });

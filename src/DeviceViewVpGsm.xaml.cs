@@ -46,7 +46,7 @@ namespace CalvaVan
         /// A red Program button marks unsent edits, and while edits are pending, automatic config
         /// updates are blocked. Clearing the mark waits 3 seconds on a worker thread before
         /// allowing updates again, so a config echo arriving right after programming does not
-        /// overwrite the controls. Pass isChangeFlag = false to clear only the colour.
+        /// overwrite the controls; an edit made in that time keeps them blocked. Pass isChangeFlag = false to clear only the colour.
         /// </summary>
         void SetProgButton(bool isSet, bool isChangeFlag = true)
         {
@@ -63,10 +63,9 @@ namespace CalvaVan
                     new TaskFactory().StartNew(() =>
                     {
                         Thread.Sleep(3000);
-                        IsAllowUpdateConfig = true;
                         // Both flags are restored together, so a later edit can block updates
                         // again.
-                        IsAllowChangeUpdateConfigFlag = true;
+                        AllowUpdateConfigUnlessEdited(btnProg);
                     });
             }
         }

@@ -57,11 +57,10 @@ namespace CalvaVan
                 if (isChangeFlag) {
                     // Přepíše updateConfig o stav naposledy obdržený od zařízení po 3 s.
                     var task = new Task(() => {
-                        // This runs on a pool thread, so the two flags are set from outside the UI
-                        // thread.
+                        // This runs on a pool thread; the two flags are set on the UI thread, and only
+                        // if no edit marked the button during the wait.
                         System.Threading.Thread.Sleep(3000);
-                        IsAllowUpdateConfig = true;
-                        IsAllowChangeUpdateConfigFlag = true;
+                        AllowUpdateConfigUnlessEdited(btnProg);
                     });
                     task.Start();
                 }

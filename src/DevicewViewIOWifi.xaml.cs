@@ -288,8 +288,7 @@ namespace CalvaVan
                         }
                         if (isUpdateTime)
                         {
-                            IsAllowUpdateConfig = true;
-                            IsAllowChangeUpdateConfigFlag = true;
+                            AllowUpdateConfigUnlessEdited(btnProg);
                         }
                     });
                 }

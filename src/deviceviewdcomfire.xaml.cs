@@ -304,7 +304,7 @@ namespace CalvaVan
                     // 3 s. For example, a load at t=0 followed by Program at t=1 s checks at t=4
                     // s, sees a 4 s difference and re-enables. A second clear at t=0.5 s checks at
                     // t=3.5 s, sees 3.5 s and also re-enables. With no load time recorded, it
-                    // always re-enables.
+                    // re-enables unless an edit marked the button again.
                     new Task(() =>
                     {
                         Task.Delay(3000).Wait();
@@ -320,8 +320,7 @@ namespace CalvaVan
 
                         if (set)
                         {
-                            this.IsAllowUpdateConfig = true;
-                            this.IsAllowChangeUpdateConfigFlag = true;
+                            AllowUpdateConfigUnlessEdited(btnProg);
                         }
                     } ).Start();
                 }

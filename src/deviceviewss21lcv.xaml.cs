@@ -43,7 +43,8 @@ namespace CalvaVan
         /// <summary>
         /// Red marks unsent edits and blocks incoming config so the user's edits are not
         /// overwritten; clearing it waits 3 s on a background thread before config updates are
-        /// allowed again, giving the device time to echo the programmed values.
+        /// allowed again, giving the device time to echo the programmed values, unless an edit in
+        /// that time marked the button again.
         /// </summary>
         void SetProgButton(bool isSet, bool isChangeFlag = true)
         {
@@ -67,8 +68,7 @@ namespace CalvaVan
                     var task = new System.Threading.Tasks.TaskFactory().StartNew(() =>
                     {
                         System.Threading.Thread.Sleep(3000);
-                        IsAllowUpdateConfig = true;
-                        IsAllowChangeUpdateConfigFlag = true;
+                        AllowUpdateConfigUnlessEdited(btnProg);
                     });
                 }
             }

@@ -57,8 +57,7 @@ namespace CalvaVan
                     new TaskFactory().StartNew(() =>
                     {
                         Thread.Sleep(3000);
-                        IsAllowUpdateConfig = true;
-                        IsAllowChangeUpdateConfigFlag = true;
+                        AllowUpdateConfigUnlessEdited(btnProg);
                     });
             }
         }
