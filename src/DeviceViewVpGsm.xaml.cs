@@ -700,17 +700,15 @@ namespace CalvaVan
                     }
 
                     localConfig["pnrsc"] = pnrsc;
-                    // The visible list is replaced only when the number of entries changes.
-                    if (CidFilters.Count != cids.Count)
+                    // The visible list is replaced whenever the received list differs from the
+                    // cached one, even with the same number of entries.
+                    CidFilters.Clear();
+                    foreach (CidFilterItem cfi in cids)
                     {
-                        CidFilters.Clear();
-                        foreach (CidFilterItem cfi in cids)
-                        {
-                            CidFilters.Add(cfi);
-                        }
-
-                        fixButtons();
+                        CidFilters.Add(cfi);
                     }
+
+                    fixButtons();
                 }
             }
             UpdateConfigControl(null, config, "pw_ch");
