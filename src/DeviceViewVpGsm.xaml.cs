@@ -180,10 +180,10 @@ namespace CalvaVan
             // The four entries are always written in this order: IN1 alarm, IN1 restore, IN2
             // alarm, IN2 restore. OnConfig assigns them back by position. The flags use the same
             // layout as the CID filters, with calls in bits 0-3 and SMS in bits 4-7.
-            inputs += string.Format("{0}/{1};", tbInputReportIn1SmsMessage.Text, GetFlag(cbInputReportIn1Call1, cbInputReportIn1Call2, cbInputReportIn1Call3, cbInputReportIn1Call4, cbInputReportIn1Sms1, cbInputReportIn1Sms2, cbInputReportIn1Sms3, cbInputReportIn1Sms4));
-            inputs += string.Format("{0}/{1};", tbInputReportIn1RestoreSmsMessage.Text, GetFlag(cbInputReportIn1RestoreCall1, cbInputReportIn1RestoreCall2, cbInputReportIn1RestoreCall3, cbInputReportIn1RestoreCall4, cbInputReportIn1RestoreSms1, cbInputReportIn1RestoreSms2, cbInputReportIn1RestoreSms3, cbInputReportIn1RestoreSms4));
-            inputs += string.Format("{0}/{1};", tbInputReportIn2SmsMessage.Text, GetFlag(cbInputReportIn2Call1, cbInputReportIn2Call2, cbInputReportIn2Call3, cbInputReportIn2Call4, cbInputReportIn2Sms1, cbInputReportIn2Sms2, cbInputReportIn2Sms3, cbInputReportIn2Sms4));
-            inputs += string.Format("{0}/{1}", tbInputReportIn2RestoreSmsMessage.Text, GetFlag(cbInputReportIn2RestoreCall1, cbInputReportIn2RestoreCall2, cbInputReportIn2RestoreCall3, cbInputReportIn2RestoreCall4, cbInputReportIn2RestoreSms1, cbInputReportIn2RestoreSms2, cbInputReportIn2RestoreSms3, cbInputReportIn2RestoreSms4));
+            inputs += string.Format("{0}/{1};", FixSMS(tbInputReportIn1SmsMessage.Text), GetFlag(cbInputReportIn1Call1, cbInputReportIn1Call2, cbInputReportIn1Call3, cbInputReportIn1Call4, cbInputReportIn1Sms1, cbInputReportIn1Sms2, cbInputReportIn1Sms3, cbInputReportIn1Sms4));
+            inputs += string.Format("{0}/{1};", FixSMS(tbInputReportIn1RestoreSmsMessage.Text), GetFlag(cbInputReportIn1RestoreCall1, cbInputReportIn1RestoreCall2, cbInputReportIn1RestoreCall3, cbInputReportIn1RestoreCall4, cbInputReportIn1RestoreSms1, cbInputReportIn1RestoreSms2, cbInputReportIn1RestoreSms3, cbInputReportIn1RestoreSms4));
+            inputs += string.Format("{0}/{1};", FixSMS(tbInputReportIn2SmsMessage.Text), GetFlag(cbInputReportIn2Call1, cbInputReportIn2Call2, cbInputReportIn2Call3, cbInputReportIn2Call4, cbInputReportIn2Sms1, cbInputReportIn2Sms2, cbInputReportIn2Sms3, cbInputReportIn2Sms4));
+            inputs += string.Format("{0}/{1}", FixSMS(tbInputReportIn2RestoreSmsMessage.Text), GetFlag(cbInputReportIn2RestoreCall1, cbInputReportIn2RestoreCall2, cbInputReportIn2RestoreCall3, cbInputReportIn2RestoreCall4, cbInputReportIn2RestoreSms1, cbInputReportIn2RestoreSms2, cbInputReportIn2RestoreSms3, cbInputReportIn2RestoreSms4));
             config["pnrsi"] = inputs;
             string cids = "";
             for(int i = 0; i < CidFilters.Count; i++)
@@ -618,10 +618,10 @@ namespace CalvaVan
                 if (!localConfig.ContainsKey("pnrsi") || !config["pnrsi"].Equals(localConfig["pnrsi"]))
                 {
                     inputs.Clear();
-                    string[] d = pnrsi.Split(';');
+                    string[] d = Helper.SplitOutsideQuotes(pnrsi, ';');
                     foreach (string s in d)
                     {
-                        string[] a = s.Split('/');
+                        string[] a = Helper.SplitOutsideQuotes(s, '/');
                         if (a.Length >= 2)
                         {
                             // Any entry that fails to parse is dropped silently. The remaining
@@ -663,10 +663,10 @@ namespace CalvaVan
                 if (!localConfig.ContainsKey("pnrsc") || !config["pnrsc"].Equals(localConfig["pnrsc"]))
                 {
                     cids.Clear();
-                    string[] d = pnrsc.Split(';');
+                    string[] d = Helper.SplitOutsideQuotes(pnrsc, ';');
                     foreach (string s in d)
                     {
-                        string[] a = s.Split('/');
+                        string[] a = Helper.SplitOutsideQuotes(s, '/');
                         if (a.Length >= 2)
                         {
                             try

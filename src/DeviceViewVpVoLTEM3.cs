@@ -157,10 +157,10 @@ namespace CalvaVan
             // This is the alarm entry, written as "message/flags". Bits 0-3 are calls to
             // recipients 1-4 and bits 4-7 are SMS to recipients 1-4. For example, call 1 plus SMS
             // 2 gives 1 | 0x20 = 33.
-            dataInput += string.Format("{0}/{1};", tbInputReportIn1SmsMessage.Text, GetFlag(cbInputReportIn1Call1, cbInputReportIn1Call2, cbInputReportIn1Call3, cbInputReportIn1Call4, cbInputReportIn1Sms1, cbInputReportIn1Sms2, cbInputReportIn1Sms3, cbInputReportIn1Sms4));
+            dataInput += string.Format("{0}/{1};", FixSMS(tbInputReportIn1SmsMessage.Text), GetFlag(cbInputReportIn1Call1, cbInputReportIn1Call2, cbInputReportIn1Call3, cbInputReportIn1Call4, cbInputReportIn1Sms1, cbInputReportIn1Sms2, cbInputReportIn1Sms3, cbInputReportIn1Sms4));
             // This is the restore entry in the same layout. It must stay second because OnConfig
             // maps the second group to the restore controls.
-            dataInput += string.Format("{0}/{1}", tbInputReportIn1RestoreSmsMessage.Text, GetFlag(cbInputReportIn1RestoreCall1, cbInputReportIn1RestoreCall2, cbInputReportIn1RestoreCall3, cbInputReportIn1RestoreCall4, cbInputReportIn1RestoreSms1, cbInputReportIn1RestoreSms2, cbInputReportIn1RestoreSms3, cbInputReportIn1RestoreSms4));
+            dataInput += string.Format("{0}/{1}", FixSMS(tbInputReportIn1RestoreSmsMessage.Text), GetFlag(cbInputReportIn1RestoreCall1, cbInputReportIn1RestoreCall2, cbInputReportIn1RestoreCall3, cbInputReportIn1RestoreCall4, cbInputReportIn1RestoreSms1, cbInputReportIn1RestoreSms2, cbInputReportIn1RestoreSms3, cbInputReportIn1RestoreSms4));
             conifg["pnrsi"] = dataInput;
 
             UpdateConfigLocal(tbPINCode, conifg, "pin");
@@ -615,9 +615,9 @@ namespace CalvaVan
                 // survive repeated identical pushes.
                 if (!localConfig.ContainsKey("pnrsi") || !config["pnrsi"].Equals(localConfig["pnrsi"])) {
                     pList.Clear();
-                    string[] groups = data.Split(';');
+                    string[] groups = Helper.SplitOutsideQuotes(data, ';');
                     foreach (var group in groups) {
-                        string[] parts2 = group.Split('/');
+                        string[] parts2 = Helper.SplitOutsideQuotes(group, '/');
                         // Groups without a '/' cannot carry flags and are dropped. A dropped first
                         // group shifts the restore entry into the alarm row.
                         if (parts2.Length < 2)

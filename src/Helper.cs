@@ -202,6 +202,35 @@ namespace CalvaVan
         }
 
         /// <summary>
+        /// Splits a list at each separator that is not inside double quotes, so an SMS text that
+        /// the views quote because it holds '/' or ';' stays one field, quotes included.
+        /// </summary>
+        public static string[] SplitOutsideQuotes(string text, char separator)
+        {
+            var parts = new List<string>();
+            var part = new StringBuilder();
+            bool isQuoted = false;
+            foreach (char ch in text)
+            {
+                if (ch == '"')
+                {
+                    isQuoted = !isQuoted;
+                }
+                if (ch == separator && !isQuoted)
+                {
+                    parts.Add(part.ToString());
+                    part.Clear();
+                }
+                else
+                {
+                    part.Append(ch);
+                }
+            }
+            parts.Add(part.ToString());
+            return parts.ToArray();
+        }
+
+        /// <summary>
         /// G.711 µ-law code of a 16-bit sample, as the reference coder makes it from the top 14 bits.
         /// </summary>
         public static byte G711_UlawEncode(short pcm)
