@@ -603,10 +603,11 @@ namespace CalvaVan
 
             DateTime gcDate;
 
-            // An empty or malformed date leaves the picker's previous selection unchanged instead
-            // of clearing it.
+            // An empty or malformed date clears the picker, so no earlier date is kept and sent.
             if (DateTime.TryParseExact(gc.Date, "yyyyMMdd", CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.None, out gcDate))
                 dp.SelectedDate = gcDate;
+            else
+                dp.SelectedDate = null;
 
             cbOut.IsChecked = gc.IsOut;
             cbRelay.IsChecked = gc.IsRelay;

@@ -566,11 +566,14 @@ namespace CalvaVan
 
             bPhone.Text = gc.PhoneNumber;
             DateTime date;
-            // An empty or malformed date leaves the picker's current selection unchanged rather
-            // than clearing it.
+            // An empty or malformed date clears the picker, so no earlier date is kept and sent.
             if (DateTime.TryParseExact(gc.Date, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out date))
             {
                 dp.SelectedDate = date;
+            }
+            else
+            {
+                dp.SelectedDate = null;
             }
         }
 
