@@ -196,6 +196,8 @@ namespace CalvaVan
                     // sent.
                     Helper.lastLoadedConfigFilename = openFileDialog.FileName;
 
+                    // The file's gate list is shown even when it equals the last received one.
+                    localConfig.Remove("pnrs");
                     OnConfigInternal(loadedCfg);
                     IsAllowChangeUpdateConfigFlag = true;
                     loadConfigTime = DateTime.UtcNow;
