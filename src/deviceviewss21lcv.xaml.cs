@@ -976,9 +976,12 @@ namespace CalvaVan
                     // Decodes any supported file, downmixes to mono and resamples to 8000 Hz with
                     // 16-bit samples, so each sample in the byte stream is one short and 16000
                     // bytes hold one second.
-                    CSCore.IWaveSource audio = CSCore.Codecs.CodecFactory.Instance.GetCodec(dlg.FileName).ToSampleSource().ToMono().ChangeSampleRate(sampleRate).ToWaveSource(16);
+                    // Disposing the chain closes the decoder and releases the file.
                     MemoryStream tmpFs = new MemoryStream();
-                    audio.WriteToStream(tmpFs);
+                    using (CSCore.IWaveSource audio = CSCore.Codecs.CodecFactory.Instance.GetCodec(dlg.FileName).ToSampleSource().ToMono().ChangeSampleRate(sampleRate).ToWaveSource(16))
+                    {
+                        audio.WriteToStream(tmpFs);
+                    }
                     byte[] audioData = tmpFs.ToArray();
                     const int limitSecond = 10;
                     // Keeps at most 10 seconds: 8000 samples * 2 bytes * 10 = 160000 bytes; longer

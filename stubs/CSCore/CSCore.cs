@@ -1,64 +1,82 @@
 // Stand-in for the CSCore audio library (not served here): the calls the voice-file upload makes, doing the work through NAudio.
+using System;
 using System.IO;
 using NAudio.Wave;
 using NAudio.Wave.SampleProviders;
 
 namespace CSCore
 {
-    /// <summary>A source of raw audio bytes in a known format.</summary>
-    public interface IWaveSource
+    /// <summary>A source of raw audio bytes in a known format; disposing it closes what it was made from.</summary>
+    public interface IWaveSource : IDisposable
     {
         IWaveProvider Provider { get; }
     }
 
-    /// <summary>A source of float samples.</summary>
-    public interface ISampleSource
+    /// <summary>A source of float samples; disposing it closes what it was made from.</summary>
+    public interface ISampleSource : IDisposable
     {
         ISampleProvider Provider { get; }
     }
 
     internal class WaveSource : IWaveSource
     {
-        public WaveSource(IWaveProvider provider)
+        private readonly IDisposable baseSource;
+
+        public WaveSource(IWaveProvider provider, IDisposable baseSource = null)
         {
             Provider = provider;
+            this.baseSource = baseSource;
         }
 
         public IWaveProvider Provider { get; }
+
+        /// <summary>Disposes the source this one was made from; a decoder's source closes its reader and file.</summary>
+        public void Dispose()
+        {
+            (baseSource ?? Provider as IDisposable)?.Dispose();
+        }
     }
 
     internal class SampleSource : ISampleSource
     {
-        public SampleSource(ISampleProvider provider)
+        private readonly IDisposable baseSource;
+
+        public SampleSource(ISampleProvider provider, IDisposable baseSource)
         {
             Provider = provider;
+            this.baseSource = baseSource;
         }
 
         public ISampleProvider Provider { get; }
+
+        public void Dispose()
+        {
+            baseSource.Dispose();
+        }
     }
 
     public static class FluentExtensions
     {
         public static ISampleSource ToSampleSource(this IWaveSource source)
         {
-            return new SampleSource(source.Provider.ToSampleProvider());
+            return new SampleSource(source.Provider.ToSampleProvider(), source);
         }
 
         /// <summary>Mixes two channels down to one; a mono source is returned as it is.</summary>
         public static ISampleSource ToMono(this ISampleSource source)
         {
-            return source.Provider.WaveFormat.Channels == 1 ? source : new SampleSource(new StereoToMonoSampleProvider(source.Provider));
+            return source.Provider.WaveFormat.Channels == 1 ? source : new SampleSource(new StereoToMonoSampleProvider(source.Provider), source);
         }
 
         public static ISampleSource ChangeSampleRate(this ISampleSource source, int destinationSampleRate)
         {
-            return new SampleSource(new WdlResamplingSampleProvider(source.Provider, destinationSampleRate));
+            return new SampleSource(new WdlResamplingSampleProvider(source.Provider, destinationSampleRate), source);
         }
 
         /// <summary>Converts the samples to PCM; 16 bits and 32-bit float are supported.</summary>
         public static IWaveSource ToWaveSource(this ISampleSource source, int bits)
         {
-            return new WaveSource(bits == 16 ? (IWaveProvider)new SampleToWaveProvider16(source.Provider) : new SampleToWaveProvider(source.Provider));
+            return new WaveSource(bits == 16 ? (IWaveProvider)new SampleToWaveProvider16(source.Provider) : new SampleToWaveProvider(source.Provider), source);
         }
     }
 
