@@ -995,11 +995,11 @@ namespace CalvaVan
             public ushort wReserved1;
             public void SetControlLines(int dtr, int rts)
             {
-                // Clears bits 0-1 (fDtrControl) and 12-13 (fRtsControl) before setting them, so
+                // Clears bits 4-5 (fDtrControl) and 12-13 (fRtsControl) before setting them, so
                 // the two-bit DTR and RTS modes are replaced, not OR-ed onto old values. For
                 // example, dtr=0 and rts=0 leaves both fields zero, which turns both lines off.
-                this.Flags &= 0xFFFFCFFC;
-                this.Flags |= (uint)((dtr & 3));
+                this.Flags &= 0xFFFFCFCF;
+                this.Flags |= (uint)((dtr & 3) << 4);
                 this.Flags |= (uint)((rts & 3) << 12);
                 // Clears bit 2 (fOutxCtsFlow) and then bit 3 (fOutxDsrFlow), so output is never
                 // held back waiting for CTS or DSR once DTR and RTS stay low.
