@@ -32,6 +32,8 @@ namespace CalvaVan
 
                     bitmap = new BitmapImage();
                     bitmap.BeginInit();
+                    // Decoded at EndInit, because the stream is closed right after.
+                    bitmap.CacheOption = BitmapCacheOption.OnLoad;
                     bitmap.StreamSource = streamInfo.Stream;
                     bitmap.EndInit();
                     streamInfo.Stream.Close();

@@ -126,8 +126,9 @@ namespace CalvaVan
                     {
                         var image = new System.Windows.Media.Imaging.BitmapImage();
                         image.BeginInit();
-                        // The stream is disposed when the using block ends. It is only safe to
-                        // read here because BitmapImage's default OnLoad cache decodes at EndInit.
+                        // The stream is disposed when the using block ends, so the OnLoad cache
+                        // decodes the whole image at EndInit.
+                        image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
                         image.StreamSource = stream;
                         image.EndInit();
                         logoImage.Source = image;
@@ -143,7 +144,7 @@ namespace CalvaVan
                 {
                     try
                     {
-                        Icon = System.Windows.Media.Imaging.BitmapFrame.Create(stream);
+                        Icon = System.Windows.Media.Imaging.BitmapFrame.Create(stream, System.Windows.Media.Imaging.BitmapCreateOptions.None, System.Windows.Media.Imaging.BitmapCacheOption.OnLoad);
                     }
                     catch (Exception)
                     {
