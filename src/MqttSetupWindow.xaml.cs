@@ -21,9 +21,9 @@ namespace CalvaVan
 
             this.mqttConfig = mqttConfig;
 
-            // Password is not shown back, so the box starts empty and Save overwrites the stored
-            // password with whatever is in it.
+            // The stored password is shown back, so Save keeps it unless it is retyped.
             tbMqttUsr.Text = mqttConfig.Username;
+            tbMqttPW.Text = mqttConfig.Password;
 
       
             // Null and empty both mean no file: the row shows "-" and Delete is hidden, the same
