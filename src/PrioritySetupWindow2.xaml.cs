@@ -197,9 +197,9 @@ namespace CalvaVan
         {
             ComboBoxItem selectedPriority = cbConnServer.SelectedItem as ComboBoxItem;
             ComboBoxItem selectedMSPriority = cbConnMS.SelectedItem as ComboBoxItem;
-            // The cast expects an item to be selected in both combos.
-            config.PwCh = (int)selectedPriority.Tag;
-            config.SiaCh = (int)selectedMSPriority.Tag;
+            // A combo with nothing selected (no interface flag set) keeps the stored code.
+            config.PwCh = (int?)selectedPriority?.Tag ?? config.PwCh;
+            config.SiaCh = (int?)selectedMSPriority?.Tag ?? config.SiaCh;
             DialogResult = true;
         }
     }
