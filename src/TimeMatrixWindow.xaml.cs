@@ -28,9 +28,9 @@ namespace CalvaVan
             InitializeComponent();
             this.timeMatrixConfig = timeMatrixConfig;
 
-            // A short or empty string leaves the missing hours off, because missing bytes count as
-            // 0.
-            var matrix = Helper.HexToByteArray(timeMatrixConfig.Times);
+            // A short, empty or unreadable string leaves the missing hours off, because missing
+            // bytes count as 0.
+            var matrix = Helper.HexToByteArray(timeMatrixConfig.Times) ?? new byte[0];
 
             for (int iH = 0; iH < 24; iH++)
             {
