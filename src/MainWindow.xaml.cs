@@ -1242,7 +1242,7 @@ namespace CalvaVan
             );
 
             // A port that is missing or held by another process fails here. btnConnect_Internal
-            // catches the exception and leaves serialPort null.
+            // catches the exception, leaves serialPort null and tells the user.
             if (handle.IsInvalid) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
 
             try
@@ -1283,6 +1283,10 @@ namespace CalvaVan
             catch (Exception)
             {
                 serialPort = null;
+                if (isShowErrorBox)
+                {
+                    MessageBox.Show(Translate.GetValue("msgCommunticationProblem"));
+                }
             }
 
             if (serialPort != null)
