@@ -46,7 +46,8 @@ namespace CalvaVan
         /// A red Program button marks unsent edits, and while edits are pending, automatic config
         /// updates are blocked. Clearing the mark waits 3 seconds on a worker thread before
         /// allowing updates again, so a config echo arriving right after programming does not
-        /// overwrite the controls; an edit made in that time keeps them blocked. Pass isChangeFlag = false to clear only the colour.
+        /// overwrite the controls; an edit made in that time keeps them blocked. Pass
+        /// isChangeFlag = false to clear only the colour.
         /// </summary>
         void SetProgButton(bool isSet, bool isChangeFlag = true)
         {
