@@ -13,7 +13,7 @@ using System.Windows.Threading;
 namespace CalvaVan
 {
     /// <summary>
-    /// Interaction logic for deviceviewdcomfire.xaml
+    /// Interaction logic for DeviceViewDComFire.xaml
     /// </summary>
     public partial class DeviceViewDComFire : DeviceViewAbstraction
     {
