@@ -286,7 +286,7 @@ namespace CalvaVan
             }
         }
 
-        // The product status names exactly one product; see NOTES.md.
+        // The product status names exactly one product.
         public static bool isProduct2G(string product) => product == "2G";
         public static bool isProduct2GP(string product) => product == "2GP";
         public static bool isProduct4G(string product) => product == "4G";
