@@ -30,7 +30,7 @@ namespace CalvaVan
             Regex rgx = new Regex(@"^[a-fA-F0-9]{4}$");
             // Empty input also counts as valid, so OK stays enabled with a blank field and an
             // empty string can be stored as the pairing code.
-            return string.IsNullOrEmpty(strInput) || rgx.IsMatch(strInput) ? true : false;
+            return string.IsNullOrEmpty(strInput) || rgx.IsMatch(strInput);
         }
 
         private void btIDValue_TextChanged(object sender, TextChangedEventArgs e)

@@ -82,8 +82,8 @@ namespace CalvaVan
             // The handler can run during InitializeComponent before the text boxes exist.
             if (cbOperatorSelection != null && tbOperatorNameV != null && tbOperatorTechV != null)
             {
-                tbOperatorNameV.IsEnabled = (cbOperatorSelection.SelectedIndex == 1) ? true : false;
-                tbOperatorTechV.IsEnabled = (cbOperatorSelection.SelectedIndex == 1) ? true : false;
+                tbOperatorNameV.IsEnabled = cbOperatorSelection.SelectedIndex == 1;
+                tbOperatorTechV.IsEnabled = cbOperatorSelection.SelectedIndex == 1;
             }
         }
     }
