@@ -61,32 +61,32 @@ namespace CalvaVan
         /// </summary>
         private void FillValueCache(int idx)
         {
-            string[] Rs = new string[] { outputSetupConfig.OutputSetting1, outputSetupConfig.OutputSetting2, outputSetupConfig.OutputSetting3, outputSetupConfig.OutputSetting4 };
-            if (Rs[idx].Equals("SW"))
+            string[] settings = new string[] { outputSetupConfig.OutputSetting1, outputSetupConfig.OutputSetting2, outputSetupConfig.OutputSetting3, outputSetupConfig.OutputSetting4 };
+            if (settings[idx].Equals("SW"))
             {
                 valueCache[idx] = 1000;
             }
             else
             {
-                string RsT = Rs[idx];
+                string setting = settings[idx];
                 // If leading digit is 1, remove - hack for horrible scenario in original encoder
-                if (RsT.StartsWith("1,"))
+                if (setting.StartsWith("1,"))
                 {
-                    RsT = RsT.Substring(2);
+                    setting = setting.Substring(2);
                 }
 
                 // If last char is "s", hack for original encoder - change to 000
-                if (RsT.EndsWith("s"))
+                if (setting.EndsWith("s"))
                 {
                     // Replace changes every "s" in the string, not just the last one.
-                    RsT = RsT.Replace("s", "000");
+                    setting = setting.Replace("s", "000");
                 }
 
                 // If parsing fails the previous cached value is kept, which is 1000 on first load.
                 int v = valueCache[idx];
                 try
                 {
-                    v = int.Parse(RsT);
+                    v = int.Parse(setting);
                 }
                 catch(Exception)
                 {
@@ -104,21 +104,21 @@ namespace CalvaVan
         /// </summary>
         private void UpdateScreen(int idx)
         {
-            string[] Rs = new string[] { outputSetupConfig.OutputSetting1, outputSetupConfig.OutputSetting2, outputSetupConfig.OutputSetting3, outputSetupConfig.OutputSetting4 };
+            string[] settings = new string[] { outputSetupConfig.OutputSetting1, outputSetupConfig.OutputSetting2, outputSetupConfig.OutputSetting3, outputSetupConfig.OutputSetting4 };
             ComboBox[] cbs = new ComboBox[] { cbOutputControlMode1, cbOutputControlMode2, cbOutputControlMode3, cbOutputControlMode4 };
             DecimalUpDown[] nudOuts = new DecimalUpDown[] { nudOut1, nudOut2, nudOut3, nudOut4 };
-            Grid[] mses = new Grid[] { gridMonostable1, gridMonostable2, gridMonostable3, gridMonostable4 };
-            Grid[] bses = new Grid[] { gridBistable1, gridBistable2, gridBistable3, gridBistable4 };
+            Grid[] monostableGrids = new Grid[] { gridMonostable1, gridMonostable2, gridMonostable3, gridMonostable4 };
+            Grid[] bistableGrids = new Grid[] { gridBistable1, gridBistable2, gridBistable3, gridBistable4 };
 
-            if (Rs[idx].Equals("SW"))
+            if (settings[idx].Equals("SW"))
             {
                 if (cbs[idx].SelectedIndex != 0)
                 {
                     cbs[idx].SelectedIndex = 0;
                 }
                 nudOuts[idx].IsEnabled = false;
-                mses[idx].Visibility = Visibility.Collapsed;
-                bses[idx].Visibility = Visibility.Visible; ;
+                monostableGrids[idx].Visibility = Visibility.Collapsed;
+                bistableGrids[idx].Visibility = Visibility.Visible;
             }
             else
             {
@@ -127,8 +127,8 @@ namespace CalvaVan
                     cbs[idx].SelectedIndex = 1;
                 }
                 nudOuts[idx].IsEnabled = true;
-                mses[idx].Visibility = Visibility.Visible;
-                bses[idx].Visibility = Visibility.Collapsed;
+                monostableGrids[idx].Visibility = Visibility.Visible;
+                bistableGrids[idx].Visibility = Visibility.Collapsed;
             }
 
             // Integer division drops any part below a whole second, e.g. 2500 ms shows as 2.
@@ -149,22 +149,22 @@ namespace CalvaVan
             if (!int.TryParse(nudOut1.Text, out value1))
             {
                 value1 = 1;
-            };
+            }
             int value2;
             if (!int.TryParse(nudOut2.Text, out value2))
             {
                 value2 = 2;
-            };
+            }
             int value3;
             if (!int.TryParse(nudOut3.Text, out value3))
             {
                 value3 = 3;
-            };
+            }
             int value4;
             if (!int.TryParse(nudOut4.Text, out value4))
             {
                 value4 = 4;
-            };
+            }
 
             outputSetupConfig.OutputSetting1 = (cbOutputControlMode1.SelectedIndex == 0) ? "SW" : $"{value1}s" ;
             outputSetupConfig.OutputSetting2 = (cbOutputControlMode2.SelectedIndex == 0) ? "SW" : $"{value2}s";
@@ -182,7 +182,7 @@ namespace CalvaVan
         {
             if(nudOut1 != null)
 			{
-                nudOut1.IsEnabled = (cbOutputControlMode1.SelectedIndex == 0) ? false : true;
+                nudOut1.IsEnabled = cbOutputControlMode1.SelectedIndex != 0;
                 gridMonostable1.Visibility = (cbOutputControlMode1.SelectedIndex == 0) ? Visibility.Collapsed : Visibility.Visible;
                 gridBistable1.Visibility = (cbOutputControlMode1.SelectedIndex == 0) ? Visibility.Visible : Visibility.Collapsed;
             }
@@ -192,7 +192,7 @@ namespace CalvaVan
         {
             if (nudOut2 != null)
             {
-                nudOut2.IsEnabled = (cbOutputControlMode2.SelectedIndex == 0) ? false : true;
+                nudOut2.IsEnabled = cbOutputControlMode2.SelectedIndex != 0;
                 gridMonostable2.Visibility = (cbOutputControlMode2.SelectedIndex == 0) ? Visibility.Collapsed : Visibility.Visible;
                 gridBistable2.Visibility = (cbOutputControlMode2.SelectedIndex == 0) ? Visibility.Visible : Visibility.Collapsed;
             }
@@ -202,7 +202,7 @@ namespace CalvaVan
         {
             if (nudOut3 != null)
             {
-                nudOut3.IsEnabled = (cbOutputControlMode3.SelectedIndex == 0) ? false : true;
+                nudOut3.IsEnabled = cbOutputControlMode3.SelectedIndex != 0;
                 gridMonostable3.Visibility = (cbOutputControlMode3.SelectedIndex == 0) ? Visibility.Collapsed : Visibility.Visible;
                 gridBistable3.Visibility = (cbOutputControlMode3.SelectedIndex == 0) ? Visibility.Visible : Visibility.Collapsed;
             }
@@ -212,7 +212,7 @@ namespace CalvaVan
         {
             if (nudOut4 != null)
             {
-                nudOut4.IsEnabled = (cbOutputControlMode4.SelectedIndex == 0) ? false : true;
+                nudOut4.IsEnabled = cbOutputControlMode4.SelectedIndex != 0;
                 gridMonostable4.Visibility = (cbOutputControlMode4.SelectedIndex == 0) ? Visibility.Collapsed : Visibility.Visible;
                 gridBistable4.Visibility = (cbOutputControlMode4.SelectedIndex == 0) ? Visibility.Visible : Visibility.Collapsed;
             }
