@@ -475,9 +475,9 @@ namespace CalvaVan
 
             if (status.ContainsKey("dpwd"))
             {
-                int tmp;
-                int.TryParse(status["dpwd"], out tmp);
-                isDevicePasswordOK = (tmp == 1);
+                int dpwd;
+                int.TryParse(status["dpwd"], out dpwd);
+                isDevicePasswordOK = (dpwd == 1);
 
                 bool clearPassword = false;
                 // The entered password is cleared only when the device rejects it while the
@@ -517,11 +517,11 @@ namespace CalvaVan
 
             if (status.ContainsKey("lpwd"))
             {
-                int tmp;
-                int.TryParse(status["lpwd"], out tmp);
+                int lpwd;
+                int.TryParse(status["lpwd"], out lpwd);
 
                 var oldState = isDeviceLocked;
-                isDeviceLocked = (tmp == 1);
+                isDeviceLocked = (lpwd == 1);
 
                 // Enabling follows IsAllowLockButtonEnable, so btnLock_Click can keep the button
                 // disabled while its dialog is open.
