@@ -556,17 +556,17 @@ namespace CalvaVan
                 int.TryParse(status["simIdx"], out simIdx);
             }
 
-            int mpfTech = -1;
+            int dataConnState = -1;
             string mpfOp = null;
             if (status.ContainsKey("dconn"))
             {
                 // The combined form is "state;operator", e.g. "2;OperatorName". With fewer than
-                // two fields it is ignored, mpfTech stays -1 and the data connection text is left
-                // unchanged.
+                // two fields it is ignored, dataConnState stays -1 and the data connection text is
+                // left unchanged.
                 var values = status["dconn"].Split(';');
                 if (values.Length >= 2)
                 {
-                    int.TryParse(values[0], out mpfTech);
+                    int.TryParse(values[0], out dataConnState);
                     mpfOp = values[1];
                     localStatus["dconn"] = status["dconn"];
                 }
@@ -575,7 +575,7 @@ namespace CalvaVan
             {
                 if (status.ContainsKey("dconnp"))
                 {
-                    int.TryParse(status["dconnp"], out mpfTech);
+                    int.TryParse(status["dconnp"], out dataConnState);
                 }
                 if (status.ContainsKey("mobOp"))
                 {
@@ -583,7 +583,7 @@ namespace CalvaVan
                 }
             }
 
-            if (mpfTech >= 0)
+            if (dataConnState >= 0)
             {
                 string val = "-";
                 string mpfOpVal = "";
@@ -597,11 +597,11 @@ namespace CalvaVan
                     localStatus["modOp"] = mpfOp;
                 }
 
-                if (mpfTech == 1)
+                if (dataConnState == 1)
                 {
                     val = Translate.GetValue("statusDconnConnecting");
                 }
-                else if (mpfTech == 2)
+                else if (dataConnState == 2)
                 {
                     // A reported dtype wins; otherwise the generation is inferred from the
                     // product, and an unmatched product leaves "-".
@@ -625,7 +625,7 @@ namespace CalvaVan
                         }
                     }
                 }
-                localStatus["dconnp"] = mpfTech.ToString();
+                localStatus["dconnp"] = dataConnState.ToString();
                 // With an empty or missing operator this reads e.g. "4G " with a trailing space.
                 tbDataConnection.Text = val + " " + mpfOpVal;
             }
@@ -635,16 +635,16 @@ namespace CalvaVan
                 int signal;
                 if (int.TryParse(status["psig"], out signal))
                 {
-                    int mpfTech2 = 0;
+                    int dconnp = 0;
                     // The percent is only shown while the link state stored from the dconn or
                     // dconnp handling above is 2; this relies on that block running earlier in the
                     // same call.
                     if (localStatus.ContainsKey("dconnp"))
                     {
-                        int.TryParse(localStatus["dconnp"], out mpfTech2);
+                        int.TryParse(localStatus["dconnp"], out dconnp);
                     }
 
-                    if (mpfTech2 == 2)
+                    if (dconnp == 2)
                     {
                         // The device reports signal on a 0..31 scale, turned into a percent with
                         // integer math, e.g. 31 -> 100%, 15 -> 48%, 0 -> 0%.
@@ -658,14 +658,14 @@ namespace CalvaVan
                 }
             }
 
-            int mpfTech2_2 = -1;
+            int dataConnState2 = -1;
             string mpfOp2 = null;
             if (status.ContainsKey("dconn2"))
             {
                 var values = status["dconn2"].Split(';');
                 if (values.Length >= 2)
                 {
-                    int.TryParse(values[0], out mpfTech2_2);
+                    int.TryParse(values[0], out dataConnState2);
                     mpfOp2 = values[1];
                     localStatus["dconn2"] = status["dconn2"];
                 }
@@ -674,7 +674,7 @@ namespace CalvaVan
             {
                 if (status.ContainsKey("dconnp2"))
                 {
-                    int.TryParse(status["dconnp2"], out mpfTech2_2);
+                    int.TryParse(status["dconnp2"], out dataConnState2);
                 }
                 if (status.ContainsKey("mobOp2"))
                 {
@@ -682,7 +682,7 @@ namespace CalvaVan
                 }
             }
 
-            if (mpfTech2_2 >= 0)
+            if (dataConnState2 >= 0)
             {
                 string val2 = "-";
                 string mpfOpVal2 = "";
@@ -696,11 +696,11 @@ namespace CalvaVan
                     localStatus["modOp2"] = mpfOp2;
                 }
 
-                if (mpfTech2_2 == 1)
+                if (dataConnState2 == 1)
                 {
                     val2 = Translate.GetValue("statusDconnConnecting");
                 }
-                else if (mpfTech2_2 == 2)
+                else if (dataConnState2 == 2)
                 {
                     if (status.ContainsKey("dtype2"))
                     {
@@ -722,14 +722,14 @@ namespace CalvaVan
                         }
                     }
                 }
-                localStatus["dconnp2"] = mpfTech2_2.ToString();
+                localStatus["dconnp2"] = dataConnState2.ToString();
                 tbDataConnection2.Text = val2 + " " + mpfOpVal2;
             }
 
             // The SIM badges only appear when both modems report state 2 and an active index is
             // known; simIdx 0 marks SIM1 active and SIM2 grey, 1 the reverse, and any other value
             // greys both.
-            if ((mpfTech == 2) && (mpfTech2_2 == 2) && (simIdx >= 0))
+            if ((dataConnState == 2) && (dataConnState2 == 2) && (simIdx >= 0))
             {
                 iconSim1Active.Visibility = (simIdx == 0) ? Visibility.Visible : Visibility.Collapsed;
                 iconSim1FlightMode.Visibility = (simIdx != 0) ? Visibility.Visible : Visibility.Collapsed;
@@ -749,13 +749,13 @@ namespace CalvaVan
                 int signal;
                 if (int.TryParse(status["psig2"], out signal))
                 {
-                    int mpfTech2 = 0;
+                    int dconnp2 = 0;
                     if (localStatus.ContainsKey("dconnp2"))
                     {
-                        int.TryParse(localStatus["dconnp2"], out mpfTech2);
+                        int.TryParse(localStatus["dconnp2"], out dconnp2);
                     }
 
-                    if (mpfTech2 == 2)
+                    if (dconnp2 == 2)
                     {
                         tbGSMSignal2.Text = string.Format("{0}%", signal * 100 / 31);
                     }
