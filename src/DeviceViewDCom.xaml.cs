@@ -585,7 +585,7 @@ namespace CalvaVan
 
             if (dataConnState >= 0)
             {
-                string val = "-";
+                string dataTypeText = "-";
                 string mpfOpVal = "";
 
                 if (mpfOp != null)
@@ -599,7 +599,7 @@ namespace CalvaVan
 
                 if (dataConnState == 1)
                 {
-                    val = Translate.GetValue("statusDconnConnecting");
+                    dataTypeText = Translate.GetValue("statusDconnConnecting");
                 }
                 else if (dataConnState == 2)
                 {
@@ -607,27 +607,27 @@ namespace CalvaVan
                     // product, and an unmatched product leaves "-".
                     if (status.ContainsKey("dtype"))
                     {
-                        val = status["dtype"];
+                        dataTypeText = status["dtype"];
                     }
                     else
                     {
                         if (Helper.isProductSingularW2G(product) || Helper.isProductIntercom(product) || Helper.isProductSsGSM(product))
                         {
-                            val = "2G";
+                            dataTypeText = "2G";
                         }
                         else if (Helper.isProductSingularW3G(product))
                         {
-                            val = "3G";
+                            dataTypeText = "3G";
                         }
                         else if (Helper.isProductSingularW4G(product))
                         {
-                            val = "4G";
+                            dataTypeText = "4G";
                         }
                     }
                 }
                 localStatus["dconnp"] = dataConnState.ToString();
                 // With an empty or missing operator this reads e.g. "4G " with a trailing space.
-                tbDataConnection.Text = val + " " + mpfOpVal;
+                tbDataConnection.Text = dataTypeText + " " + mpfOpVal;
             }
 
             if (status.ContainsKey("psig"))
@@ -684,7 +684,7 @@ namespace CalvaVan
 
             if (dataConnState2 >= 0)
             {
-                string val2 = "-";
+                string dataTypeText2 = "-";
                 string mpfOpVal2 = "";
 
                 if (mpfOp2 != null)
@@ -698,32 +698,32 @@ namespace CalvaVan
 
                 if (dataConnState2 == 1)
                 {
-                    val2 = Translate.GetValue("statusDconnConnecting");
+                    dataTypeText2 = Translate.GetValue("statusDconnConnecting");
                 }
                 else if (dataConnState2 == 2)
                 {
                     if (status.ContainsKey("dtype2"))
                     {
-                        val2 = status["dtype2"];
+                        dataTypeText2 = status["dtype2"];
                     }
                     else
                     {
                         if (Helper.isProductSingularW2G(product) || Helper.isProductIntercom(product) || Helper.isProductSsGSM(product))
                         {
-                            val2 = "2G";
+                            dataTypeText2 = "2G";
                         }
                         else if (Helper.isProductSingularW3G(product))
                         {
-                            val2 = "3G";
+                            dataTypeText2 = "3G";
                         }
                         else if (Helper.isProductSingularW4G(product))
                         {
-                            val2 = "4G";
+                            dataTypeText2 = "4G";
                         }
                     }
                 }
                 localStatus["dconnp2"] = dataConnState2.ToString();
-                tbDataConnection2.Text = val2 + " " + mpfOpVal2;
+                tbDataConnection2.Text = dataTypeText2 + " " + mpfOpVal2;
             }
 
             // The SIM badges only appear when both modems report state 2 and an active index is
