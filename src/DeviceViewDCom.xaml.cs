@@ -557,7 +557,7 @@ namespace CalvaVan
             }
 
             int dataConnState = -1;
-            string mpfOp = null;
+            string mobOp = null;
             if (status.ContainsKey("dconn"))
             {
                 // The combined form is "state;operator", e.g. "2;OperatorName". With fewer than
@@ -567,7 +567,7 @@ namespace CalvaVan
                 if (values.Length >= 2)
                 {
                     int.TryParse(values[0], out dataConnState);
-                    mpfOp = values[1];
+                    mobOp = values[1];
                     localStatus["dconn"] = status["dconn"];
                 }
             }
@@ -579,22 +579,22 @@ namespace CalvaVan
                 }
                 if (status.ContainsKey("mobOp"))
                 {
-                    mpfOp = status["mobOp"];
+                    mobOp = status["mobOp"];
                 }
             }
 
             if (dataConnState >= 0)
             {
                 string dataTypeText = "-";
-                string mpfOpVal = "";
+                string operatorText = "";
 
-                if (mpfOp != null)
+                if (mobOp != null)
                 {
-                    if (mpfOp.Length > 0)
+                    if (mobOp.Length > 0)
                     {
-                        mpfOpVal = mpfOp;
+                        operatorText = mobOp;
                     }
-                    localStatus["modOp"] = mpfOp;
+                    localStatus["modOp"] = mobOp;
                 }
 
                 if (dataConnState == 1)
@@ -627,7 +627,7 @@ namespace CalvaVan
                 }
                 localStatus["dconnp"] = dataConnState.ToString();
                 // With an empty or missing operator this reads e.g. "4G " with a trailing space.
-                tbDataConnection.Text = dataTypeText + " " + mpfOpVal;
+                tbDataConnection.Text = dataTypeText + " " + operatorText;
             }
 
             if (status.ContainsKey("psig"))
@@ -659,14 +659,14 @@ namespace CalvaVan
             }
 
             int dataConnState2 = -1;
-            string mpfOp2 = null;
+            string mobOp2 = null;
             if (status.ContainsKey("dconn2"))
             {
                 var values = status["dconn2"].Split(';');
                 if (values.Length >= 2)
                 {
                     int.TryParse(values[0], out dataConnState2);
-                    mpfOp2 = values[1];
+                    mobOp2 = values[1];
                     localStatus["dconn2"] = status["dconn2"];
                 }
             }
@@ -678,22 +678,22 @@ namespace CalvaVan
                 }
                 if (status.ContainsKey("mobOp2"))
                 {
-                    mpfOp2 = status["mobOp2"];
+                    mobOp2 = status["mobOp2"];
                 }
             }
 
             if (dataConnState2 >= 0)
             {
                 string dataTypeText2 = "-";
-                string mpfOpVal2 = "";
+                string operatorText2 = "";
 
-                if (mpfOp2 != null)
+                if (mobOp2 != null)
                 {
-                    if (mpfOp2.Length > 0)
+                    if (mobOp2.Length > 0)
                     {
-                        mpfOpVal2 = mpfOp2;
+                        operatorText2 = mobOp2;
                     }
-                    localStatus["modOp2"] = mpfOp2;
+                    localStatus["modOp2"] = mobOp2;
                 }
 
                 if (dataConnState2 == 1)
@@ -723,7 +723,7 @@ namespace CalvaVan
                     }
                 }
                 localStatus["dconnp2"] = dataConnState2.ToString();
-                tbDataConnection2.Text = dataTypeText2 + " " + mpfOpVal2;
+                tbDataConnection2.Text = dataTypeText2 + " " + operatorText2;
             }
 
             // The SIM badges only appear when both modems report state 2 and an active index is
