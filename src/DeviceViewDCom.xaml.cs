@@ -287,8 +287,7 @@ namespace CalvaVan
 
                 if (isChangeFlag)
                 {
-                    System.Threading.Tasks.TaskFactory taskFactory = new System.Threading.Tasks.TaskFactory();
-                    taskFactory.StartNew(() =>
+                    new System.Threading.Tasks.TaskFactory().StartNew(() =>
                     {
                         // The 3 s delay gives the device time to echo its config back before
                         // OnConfig is allowed to repaint the controls again; without it the edited
@@ -330,8 +329,7 @@ namespace CalvaVan
             OnLog("Device programmed!");
             SetProgButton(false);
 
-            System.Threading.Tasks.TaskFactory taskFactory = new System.Threading.Tasks.TaskFactory();
-            taskFactory.StartNew(() =>
+            new System.Threading.Tasks.TaskFactory().StartNew(() =>
             {
                 // After programming, the device is locked again with the stored lock password and
                 // flags. The flags default to an empty string when none are stored.
@@ -354,8 +352,7 @@ namespace CalvaVan
             // after 1 s; both calls are marshalled to the UI thread because they touch controls.
             if (isDeviceLocked && localConfig.ContainsKey("lockPassword"))
             {
-                System.Threading.Tasks.TaskFactory taskFactory = new System.Threading.Tasks.TaskFactory();
-                taskFactory.StartNew(() =>
+                new System.Threading.Tasks.TaskFactory().StartNew(() =>
                 {
                     this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new System.Windows.Threading.DispatcherOperationCallback((o) =>
                     {
