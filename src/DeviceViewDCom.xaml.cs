@@ -224,8 +224,7 @@ namespace CalvaVan
             {
                 // Only files whose device type passes the DCom name check are accepted; any other
                 // result is reported as an open error.
-                Func<string, bool> checkDeviceType = deviceType => Helper.isNameDCom(deviceType);
-                var config = LoadConfig(dlg.FileName, checkDeviceType);
+                var config = LoadConfig(dlg.FileName, deviceType => Helper.isNameDCom(deviceType));
                 if (config != null)
                 {
                     Helper.lastLoadedConfigFilename = dlg.FileName;
