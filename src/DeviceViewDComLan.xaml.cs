@@ -196,10 +196,10 @@ namespace CalvaVan {
                 Func<string, bool> fnTypeCheck = (deviceType) =>
                     Helper.isNameUnioWxG(deviceType);
 
-                var localConfig = LoadConfig(openFileDialog.FileName, fnTypeCheck);
-                if (localConfig != null) {
+                var config = LoadConfig(openFileDialog.FileName, fnTypeCheck);
+                if (config != null) {
                     Helper.lastLoadedConfigFilename = openFileDialog.FileName;
-                    OnConfigInternal(localConfig);
+                    OnConfigInternal(config);
                     IsAllowChangeUpdateConfigFlag = true;
                     loadConfigTime = DateTime.UtcNow;
                     SetProgButton(true);
