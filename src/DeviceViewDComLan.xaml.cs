@@ -193,10 +193,7 @@ namespace CalvaVan {
             openFileDialog.DefaultExt = ".sdc";
             openFileDialog.Filter = "Device configuration (.sdc)|*.sdc";
             if (openFileDialog.ShowDialog() == true) {
-                Func<string, bool> fnTypeCheck = (deviceType) =>
-                    Helper.isNameUnioWxG(deviceType);
-
-                var config = LoadConfig(openFileDialog.FileName, fnTypeCheck);
+                var config = LoadConfig(openFileDialog.FileName, deviceType => Helper.isNameUnioWxG(deviceType));
                 if (config != null) {
                     Helper.lastLoadedConfigFilename = openFileDialog.FileName;
                     OnConfigInternal(config);
