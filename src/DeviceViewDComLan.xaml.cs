@@ -523,7 +523,7 @@ namespace CalvaVan {
 
             if (status.ContainsKey("batt")) {
                 // The voltage is shown as received, with "V" appended. It is not parsed.
-                tbVoltage.Text = string.Format("{0}V", (string)status["batt"]);
+                tbVoltage.Text = string.Format("{0}V", status["batt"]);
                 localStatus["batt"] = status["batt"];
             }
         }
