@@ -416,9 +416,9 @@ namespace CalvaVan {
                 // hidden, meaning a password was just entered or the device changed. In that case
                 // the stored password is cleared and the box gets focus so the user can type
                 // again.
-                var oldPwdStatus = false;
+                var clearPassword = false;
                 if (!isDevicePasswordOK && tblPassword.Visibility == Visibility.Hidden) {
-                    oldPwdStatus = true;
+                    clearPassword = true;
                 }
 
                 tblMs1Settings.IsEnabled = isDevicePasswordOK;
@@ -436,7 +436,7 @@ namespace CalvaVan {
                 btnPass.IsEnabled = isDevicePasswordOK;
                 btnProg.IsEnabled = isDevicePasswordOK;
 
-                if (oldPwdStatus) {
+                if (clearPassword) {
                     DevicePassword = "";
                     tbPassword.Focus();
                 }
