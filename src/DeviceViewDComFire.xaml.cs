@@ -579,7 +579,7 @@ namespace CalvaVan
                 int.TryParse(status["simIdx"], out simIdx);
             }
 
-            int oldDconnP = -1;
+            int dconnState = -1;
             string dconnName = null;
             // dconn has the form "state;operator", for example "2;Name". With fewer than two
             // fields the whole value is ignored. Without dconn, the separate dconnp and mobOp keys
@@ -592,7 +592,7 @@ namespace CalvaVan
                 var dconnArr = dconn.Split(';');
                 if (dconnArr.Length >= 2)
                 {
-                    int.TryParse(dconnArr[0], out oldDconnP);
+                    int.TryParse(dconnArr[0], out dconnState);
                     dconnName = dconnArr[1];
                     localStatus["dconn"] = status["dconn"];
                }
@@ -601,14 +601,14 @@ namespace CalvaVan
             {
                 if (status.ContainsKey("dconnp"))
                 {
-                    int.TryParse(status["dconnp"], out oldDconnP);
+                    int.TryParse(status["dconnp"], out dconnState);
                 }
                 if (status.ContainsKey("mobOp"))
                 {
                     dconnName = status["mobOp"];
                 }
             }
-            if (oldDconnP >= 0)
+            if (dconnState >= 0)
             {
                 string dconnP = "-";
                 string dconnOp = "";
@@ -625,11 +625,11 @@ namespace CalvaVan
                     localStatus["modOp"] = dconnName;
                 }
 
-                if (oldDconnP == 1)
+                if (dconnState == 1)
                 {
                     dconnP = Translate.GetValue("statusDconnConnecting");
                 }
-                else if (oldDconnP == 2)
+                else if (dconnState == 2)
                 {
                     if (status.ContainsKey("dtype"))
                     {
@@ -654,7 +654,7 @@ namespace CalvaVan
 
                 // This cached state is what the signal formatting below reads, so this must run
                 // before psig is handled in the same update.
-                localStatus["dconnp"] = oldDconnP.ToString();
+                localStatus["dconnp"] = dconnState.ToString();
                 tbDataConnection.Text = dconnP + " " + dconnOp;
             }
             if (status.ContainsKey("psig"))
@@ -685,7 +685,7 @@ namespace CalvaVan
                 }
             }
 
-            int oldDconn2P = -1;
+            int dconn2State = -1;
             string dconn2Name = null;
             // This block mirrors the first link, using dconn2, dconnp2, mobOp2 and dtype2.
             if (status.ContainsKey("dconn2"))
@@ -694,7 +694,7 @@ namespace CalvaVan
                 var dconn2Arr = dconn2.Split(';');
                 if (dconn2Arr.Length >= 2)
                 {
-                    int.TryParse(dconn2Arr[0], out oldDconn2P);
+                    int.TryParse(dconn2Arr[0], out dconn2State);
                     dconn2Name = dconn2Arr[1];
                     localStatus["dconn2"] = status["dconn2"];
                 }
@@ -703,14 +703,14 @@ namespace CalvaVan
             {
                 if (status.ContainsKey("dconnp2"))
                 {
-                    int.TryParse(status["dconnp2"], out oldDconn2P);
+                    int.TryParse(status["dconnp2"], out dconn2State);
                 }
                 if (status.ContainsKey("mobOp2"))
                 {
                     dconn2Name = status["mobOp2"];
                 }
             }
-            if (oldDconn2P >= 0)
+            if (dconn2State >= 0)
             {
                 string dconn2P = "-";
                 string dconn2Op = "";
@@ -725,11 +725,11 @@ namespace CalvaVan
                     localStatus["modOp2"] = dconn2Name;
                 }
 
-                if (oldDconn2P == 1)
+                if (dconn2State == 1)
                 {
                     dconn2P = Translate.GetValue("statusDconnConnecting");
                 }
-                else if (oldDconn2P == 2)
+                else if (dconn2State == 2)
                 {
                     if (status.ContainsKey("dtype2"))
                     {
@@ -752,7 +752,7 @@ namespace CalvaVan
                     }
                 }
 
-                localStatus["dconnp2"] = oldDconn2P.ToString();
+                localStatus["dconnp2"] = dconn2State.ToString();
                 tbDataConnection2.Text = dconn2P + " " + dconn2Op;
             }
 
@@ -760,7 +760,7 @@ namespace CalvaVan
             // marks SIM 1 active and SIM 2 in flight mode, and index 1 does the reverse. Any other
             // index shows both as flight mode. If any condition fails, all four markers are
             // hidden.
-            if (oldDconnP == 2 && oldDconn2P == 2 && simIdx >= 0)
+            if (dconnState == 2 && dconn2State == 2 && simIdx >= 0)
             {
                 iconSim1Active.Visibility = simIdx == 0 ? Visibility.Visible : Visibility.Collapsed;
                 iconSim1FlightMode.Visibility = simIdx != 0 ? Visibility.Visible : Visibility.Collapsed;
