@@ -454,11 +454,11 @@ namespace CalvaVan
         /// </summary>
         public override void OnLog(string log)
         {
-            string log2 = null;
+            string nextLog = null;
             int logMaxSize = 120;
             if (log.Length > logMaxSize)
             { 
-                log2 = log.Substring(logMaxSize);
+                nextLog = log.Substring(logMaxSize);
                 log = log.Substring(0, logMaxSize);
             }
 
@@ -474,11 +474,11 @@ namespace CalvaVan
             }
             if (tbLog.Text.Length > size)
             {
-                int l = tbLog.Text.Length - (size / 5 * 4);
-                var l2 = tbLog.Text.Remove(0, l);
+                int start = tbLog.Text.Length - (size / 5 * 4);
+                var text = tbLog.Text.Remove(0, start);
 
                 tbLog.Clear();
-                tbLog.AppendText(l2);
+                tbLog.AppendText(text);
             }
 
             // Auto-scroll is skipped while text is selected, so the view does not jump away from
@@ -488,9 +488,9 @@ namespace CalvaVan
                 tbLog.ScrollToEnd();
             }
 
-            if (log2 != null)
+            if (nextLog != null)
             {
-                OnLog(log2);
+                OnLog(nextLog);
             }
         }
 
