@@ -236,9 +236,7 @@ namespace CalvaVan
 
             if (dialog.ShowDialog() == true)
             {
-                Func<string, bool> filter = (deviceType) => Helper.isNameDComFire(deviceType);
-
-                Dictionary<string, string> config = LoadConfig(dialog.FileName, filter);
+                Dictionary<string, string> config = LoadConfig(dialog.FileName, (deviceType) => Helper.isNameDComFire(deviceType));
                 if (config != null)
                 {
                     Helper.lastLoadedConfigFilename = dialog.FileName;
@@ -273,8 +271,7 @@ namespace CalvaVan
             // Process save file dialog box results
             if (result == true)
             {
-                Helper.FileConfig c = new Helper.FileConfig() { deviceType = DeviceType, config = config };
-                Helper.SaveConfig(dialog.FileName, c);
+                Helper.SaveConfig(dialog.FileName, new Helper.FileConfig() { deviceType = DeviceType, config = config });
             }
         }
 
@@ -1310,9 +1307,8 @@ namespace CalvaVan
         /// </summary>
         private void btnArm_Click(int idx)
         {
-            string armStr = string.Format("{0}", idx);
             Dictionary<string, string> config = new Dictionary<string, string>();
-            config["cmd_armctl"] = armStr;
+            config["cmd_armctl"] = string.Format("{0}", idx);
             OnSendData(this, config);
         }
 
