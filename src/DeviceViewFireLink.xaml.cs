@@ -266,8 +266,8 @@ namespace CalvaVan
                         bool isAllow = true;
                         if (loadConfigTime != null)
                         {
-                            var sec = DateTime.UtcNow - loadConfigTime;
-                            isAllow = sec?.TotalMilliseconds > 3000.0;
+                            var elapsed = DateTime.UtcNow - loadConfigTime;
+                            isAllow = elapsed?.TotalMilliseconds > 3000.0;
                         }
                         if (isAllow)
                         {
