@@ -547,11 +547,11 @@ namespace CalvaVan
             string modOp = null;
             if (status.ContainsKey("dconn"))
             {
-                string[] tmp = status["dconn"].Split(';');
-                if (tmp.Length >= 2)
+                string[] dconnParts = status["dconn"].Split(';');
+                if (dconnParts.Length >= 2)
                 {
-                    int.TryParse(tmp[0], out dconnp);
-                    modOp = tmp[1];
+                    int.TryParse(dconnParts[0], out dconnp);
+                    modOp = dconnParts[1];
                     localStatus["dconn"] = status["dconn"];
                 }
             }
@@ -643,11 +643,11 @@ namespace CalvaVan
             string modOp2 = null;
             if (status.ContainsKey("dconn2"))
             {
-                string[] tmp = status["dconn2"].Split(';');
-                if (tmp.Length >= 2)
+                string[] dconn2Parts = status["dconn2"].Split(';');
+                if (dconn2Parts.Length >= 2)
                 {
-                    int.TryParse(tmp[0], out dconnp2);
-                    modOp2 = tmp[1];
+                    int.TryParse(dconn2Parts[0], out dconnp2);
+                    modOp2 = dconn2Parts[1];
                     localStatus["dconn2"] = status["dconn2"];
                 }
             }
