@@ -618,12 +618,12 @@ namespace CalvaVan
             {
                 if (int.TryParse(status["psig"], out int psig))
                 {
-                    int dconnp1 = 0;
+                    int storedDconnp = 0;
                     if (localStatus.ContainsKey("dconnp"))
                     {
-                        int.TryParse(localStatus["dconnp"], out dconnp1);
+                        int.TryParse(localStatus["dconnp"], out storedDconnp);
                     }
-                    if (dconnp1 == 2)
+                    if (storedDconnp == 2)
                     {
                         // Integer percentage of 31. Example: 31 gives 100%, 15 gives 1500/31 =
                         // 48%.
@@ -707,12 +707,12 @@ namespace CalvaVan
             {
                 if (int.TryParse(status["psig2"], out int psig2))
                 {
-                    int dconnp1 = 0;
+                    int storedDconnp2 = 0;
                     if (localStatus.ContainsKey("dconnp2"))
                     {
-                        int.TryParse(localStatus["dconnp2"], out dconnp1);
+                        int.TryParse(localStatus["dconnp2"], out storedDconnp2);
                     }
-                    if (dconnp1 == 2)
+                    if (storedDconnp2 == 2)
                     {
                         // Example: psig2 20 gives 2000/31 = 64%.
                         tbGSMSignal2.Text = $"{psig2 * 100 / 31}%";
