@@ -509,10 +509,10 @@ namespace CalvaVan
 
             if (status.ContainsKey("lpwd"))
             {
-                int ival;
-                int.TryParse(status["lpwd"], out ival);
+                int lpwd;
+                int.TryParse(status["lpwd"], out lpwd);
                 bool oldValue = isDeviceLocked;
-                isDeviceLocked = (ival == 1);
+                isDeviceLocked = (lpwd == 1);
                 btnLock.IsEnabled = IsAllowLockButtonEnable;
 
                 // The padlock image is reloaded only when the lock state changes.
