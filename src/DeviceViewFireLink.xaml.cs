@@ -154,20 +154,20 @@ namespace CalvaVan
 
             // Packs the fault-output checkboxes into one integer. Example: battery and input 3
             // give 0x01|0x02 = 3.
-            int val = 0;
+            int trFlags = 0;
             if (cbPfBatt.IsChecked.GetValueOrDefault())
             {
-                val |= 0x01;
+                trFlags |= 0x01;
             }
             if (cbPfIn3.IsChecked.GetValueOrDefault())
             {
-                val |= 0x02;
+                trFlags |= 0x02;
             }
             if (cbPfIn4.IsChecked.GetValueOrDefault())
             {
-                val |= 0x04;
+                trFlags |= 0x04;
             }
-            config["trFlags"] = val.ToString();
+            config["trFlags"] = trFlags.ToString();
 
             return config;
         }
@@ -867,14 +867,14 @@ namespace CalvaVan
                 if (!localConfig.ContainsKey("trFlags") || !config["trFlags"].Equals(localConfig["trFlags"]))
                 {
                     string str = config["trFlags"];
-                    if (int.TryParse(str, out int val))
+                    if (int.TryParse(str, out int trFlags))
                     {
                         // Bit 0x01 is battery, 0x02 is input 3, 0x04 is input 4. Example: 5 checks
                         // battery and input 4. These bits must match those built in
                         // GetControlConfig.
-                        cbPfBatt.IsChecked = ((val & 0x01) != 0);
-                        cbPfIn3.IsChecked = ((val & 0x02) != 0);
-                        cbPfIn4.IsChecked = ((val & 0x04) != 0);
+                        cbPfBatt.IsChecked = ((trFlags & 0x01) != 0);
+                        cbPfIn3.IsChecked = ((trFlags & 0x02) != 0);
+                        cbPfIn4.IsChecked = ((trFlags & 0x04) != 0);
                         localConfig["trFlags"] = str;
                     }
                 }
