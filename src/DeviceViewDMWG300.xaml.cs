@@ -335,13 +335,13 @@ namespace CalvaVan
                     new TaskFactory().StartNew(() =>
                     {
                         Thread.Sleep(3000); // Pause until load config is processed                        
-                        bool isPause = true;
+                        bool isNoRecentLoad = true;
                         if (loadConfigTime.HasValue)
                         {
                             // no config loaded within the last 3 seconds?
-                            isPause = (DateTime.UtcNow - loadConfigTime.Value).TotalMilliseconds > 3000;
+                            isNoRecentLoad = (DateTime.UtcNow - loadConfigTime.Value).TotalMilliseconds > 3000;
                         }
-                        if (isPause)
+                        if (isNoRecentLoad)
                         {
                             AllowUpdateConfigUnlessEdited(btnProg);
                         }
