@@ -511,9 +511,9 @@ namespace CalvaVan
                 // and 60000 chars of text, the cut is 60000 - 40960 = 19040, which leaves 40960
                 // chars. Trimming less would re-trim on almost every new line.
                 int cutSize = tbLog.Text.Length - maxLogBufferSize / 5 * 4;
-                string toCutSubstring = tbLog.Text.Remove(0, cutSize);
+                string keptText = tbLog.Text.Remove(0, cutSize);
                 tbLog.Clear();
-                tbLog.AppendText(toCutSubstring);
+                tbLog.AppendText(keptText);
             }
 
             // The view only auto-scrolls when nothing is selected, so a reader selecting text is
