@@ -174,9 +174,9 @@ namespace CalvaVan
                     // Each entry packs the on-time and both relay flags into one integer: time in
                     // bits 4 and up, relay 1 in bit 0, relay 2 in bit 1. For example Time 5 with
                     // both relays gives (5 << 4) | 1 | 2 = 83, and Time 0 with only relay 2 gives
-                    // 2. OnConfigInternal unpacks it with (time >> 4) & 0x0f, so only times 0..15
-                    // survive the round trip; the Time combo box offers exactly that range.
-                    int time = (item.Time << 4) | ( (item.IsRelay1) ? 0x01 : 0x00 ) | ( (item.IsRelay2) ? 0x02 : 0x00 );
+                    // 2. OnConfigInternal unpacks it with (timeAndRelays >> 4) & 0x0f, so only times
+                    // 0..15 survive the round trip; the Time combo box offers exactly that range.
+                    int timeAndRelays = (item.Time << 4) | ( (item.IsRelay1) ? 0x01 : 0x00 ) | ( (item.IsRelay2) ? 0x02 : 0x00 );
                     // The name is Base64 encoded so that commas and semicolons in it cannot break
                     // the "number,name,time,rfid" fields or the ';' entry separator. Base64 output
                     // never contains either character. An empty name encodes to an empty field.
@@ -186,7 +186,7 @@ namespace CalvaVan
                     // accept digits and '+' in them, so they carry no separators. Note that the
                     // reader passes the phone number through DecodeString, but this writer does
                     // not pass it through EncodeString.
-                    list += string.Format("{0},{1},{2},{3}", item.PhoneNumber, nameEncoded, time, item.RfId );
+                    list += string.Format("{0},{1},{2},{3}", item.PhoneNumber, nameEncoded, timeAndRelays, item.RfId );
                     // The list sent to the device is capped at maxPhoneNumbers entries, the same
                     // limit that CheckAddButton and the reader enforce.
                     if ( ++i >= this.maxPhoneNumbers )
@@ -765,8 +765,8 @@ namespace CalvaVan
                             // skipped silently, so a trailing ';' or an empty list adds no rows.
                             if (elems.Length >= 3)
                             {
-                                int time;
-                                if (Int32.TryParse(elems[2], out time))
+                                int timeAndRelays;
+                                if (Int32.TryParse(elems[2], out timeAndRelays))
                                 {
                                     if (GateControlList.Count < this.maxPhoneNumbers)
                                     {
@@ -782,9 +782,9 @@ namespace CalvaVan
                                         {
                                             PhoneNumber = DecodeString(elems[0]),
                                             Name = nameDecoded,
-                                            Time = (time >> 4) & 0x0f,
-                                            IsRelay1 = (time & 0x01) != 0,
-                                            IsRelay2 = (time & 0x02) != 0,
+                                            Time = (timeAndRelays >> 4) & 0x0f,
+                                            IsRelay1 = (timeAndRelays & 0x01) != 0,
+                                            IsRelay2 = (timeAndRelays & 0x02) != 0,
                                             RfId = elems.Length > 3 ? elems[3] : ""
                                         });
                                     }
