@@ -882,12 +882,12 @@ namespace CalvaVan
                             {
                                 // Applying the config is posted again from a task, so it runs in a
                                 // later dispatcher pass and not inside this Invoke.
-                                new TaskFactory().StartNew(pcfg_ =>
+                                new TaskFactory().StartNew(state =>
                                 {
-                                    var pcfg2 = (Dictionary<string, string>)pcfg_;
+                                    var loadedConfig = (Dictionary<string, string>)state;
                                     Dispatcher.Invoke(DispatcherPriority.Normal, (DispatcherOperationCallback)delegate
                                     {
-                                        OnConfigInternal(pcfg2);
+                                        OnConfigInternal(loadedConfig);
                                         // Marking the view as edited blocks incoming device
                                         // config, so the loaded file values stay until programmed.
                                         SetProgButton(true, true);
