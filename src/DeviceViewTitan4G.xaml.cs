@@ -505,7 +505,7 @@ namespace CalvaVan
                     {
                         // Signal is scaled from 0-31 to a percentage with integer division, e.g.
                         // 20 gives 64%. It is shown only while the cached connection state is 2.
-                        tbGSMSignal.Text = string.Format("{0}%", (int)(gsmSig * 100 / 31));
+                        tbGSMSignal.Text = string.Format("{0}%", gsmSig * 100 / 31);
                     }
                     else
                     {
