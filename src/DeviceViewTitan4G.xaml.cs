@@ -1183,7 +1183,6 @@ namespace CalvaVan
                 currentDate = parsedDate;
 
             DatePickerTextBox dptb = tb.TemplatedParent as DatePickerTextBox;
-            Grid grid = dptb.Parent as Grid;
 
             DatePicker dp = dptb.TemplatedParent as DatePicker;
             dp.SelectedDate = currentDate;
