@@ -1075,8 +1075,7 @@ namespace CalvaVan
 
         private void btnQR_Click(object sender, RoutedEventArgs e)
         {
-            QrCodeWindow qrCodeWindow = new QrCodeWindow(tbDevID.Text, oemCode);
-            qrCodeWindow.ShowDialog();
+            new QrCodeWindow(tbDevID.Text, oemCode).ShowDialog();
         }
 
         private void tbAT_GotFocus(object sender, RoutedEventArgs e)
