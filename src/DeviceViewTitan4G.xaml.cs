@@ -655,19 +655,19 @@ namespace CalvaVan
                     string[] srvCodes = configCodes.Split(';');
                     foreach (string srvCode in srvCodes)
                     {
-                        string[] idx = srvCode.Split(',');
-                        if (idx.Length >= 1)
+                        string[] fields = srvCode.Split(',');
+                        if (fields.Length >= 1)
                         {
                             int flags = 0;
-                            if (idx.Length >= 4)
+                            if (fields.Length >= 4)
                             {
-                                Int32.TryParse(idx[3], out flags);
+                                Int32.TryParse(fields[3], out flags);
                             }
                             codes.Add(new CodeControlDesc
                             {
-                                Code = idx[0],
-                                RfId = idx.Length >= 2 ? idx[1] : "",
-                                Name = idx.Length >= 3 ? Encoding.UTF8.GetString(Convert.FromBase64String(idx[2])) : "",
+                                Code = fields[0],
+                                RfId = fields.Length >= 2 ? fields[1] : "",
+                                Name = fields.Length >= 3 ? Encoding.UTF8.GetString(Convert.FromBase64String(fields[2])) : "",
                                 IsOut = (flags & 0x01) != 0,
                                 IsRelay = (flags & 0x02) != 0
                             });
