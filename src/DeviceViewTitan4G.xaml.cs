@@ -734,19 +734,19 @@ namespace CalvaVan
                     string[] srvPnrs = sConfigPnrs.Split(';');
                     foreach (string srvPnr in srvPnrs)
                     {
-                        string[] prdl = srvPnr.Split(',');
+                        string[] fields = srvPnr.Split(',');
 
                         // Phone entries with fewer than three fields or non-numeric flags are
                         // dropped silently.
-                        if (prdl.Length >= 3)
+                        if (fields.Length >= 3)
                         {
                             int iouts;
-                            if (Int32.TryParse(prdl[2], out iouts))
+                            if (Int32.TryParse(fields[2], out iouts))
                             {
                                 GateControlList.Add(new GateControlDesc
                                 { 
-                                    PhoneNumber = prdl[0],
-                                    Name = Encoding.UTF8.GetString(Convert.FromBase64String(prdl[1])),
+                                    PhoneNumber = fields[0],
+                                    Name = Encoding.UTF8.GetString(Convert.FromBase64String(fields[1])),
                                     IsOut = (iouts & 0x01) != 0,
                                     IsRelay = (iouts & 0x02) != 0
                                 });
