@@ -131,16 +131,16 @@ namespace CalvaVan
             {
                 // Entries are "number,base64(name),flags" joined by ';'. Names are Base64-encoded
                 // so a comma or semicolon in them cannot break the separators.
-                String srldc = "";
+                String sPnrs = "";
                 int gci = 0;
                 foreach (var dc in GateControlList)
                 {
-                    if (srldc.Length > 0)
+                    if (sPnrs.Length > 0)
                     {
-                        srldc += ";";
+                        sPnrs += ";";
                     }
                     int oouts = (dc.IsOut ? 0x01 : 0x00) | (dc.IsRelay ? 0x02 : 0x00);
-                    srldc += string.Format("{0},{1},{2}", dc.PhoneNumber, Convert.ToBase64String(Encoding.UTF8.GetBytes(dc.Name)), oouts);
+                    sPnrs += string.Format("{0},{1},{2}", dc.PhoneNumber, Convert.ToBase64String(Encoding.UTF8.GetBytes(dc.Name)), oouts);
                     // At most maxPhoneNumbers entries are written even if the list somehow holds
                     // more.
                     if (++gci >= maxPhoneNumbers)
@@ -148,7 +148,7 @@ namespace CalvaVan
                         break;
                     }
                 }
-                config["pnrs"] = srldc;
+                config["pnrs"] = sPnrs;
             }
 
             // An empty display text is sent as an empty string rather than the Base64 of nothing,
