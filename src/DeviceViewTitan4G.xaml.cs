@@ -139,8 +139,8 @@ namespace CalvaVan
                     {
                         sPnrs += ";";
                     }
-                    int oouts = (dc.IsOut ? 0x01 : 0x00) | (dc.IsRelay ? 0x02 : 0x00);
-                    sPnrs += string.Format("{0},{1},{2}", dc.PhoneNumber, Convert.ToBase64String(Encoding.UTF8.GetBytes(dc.Name)), oouts);
+                    int flags = (dc.IsOut ? 0x01 : 0x00) | (dc.IsRelay ? 0x02 : 0x00);
+                    sPnrs += string.Format("{0},{1},{2}", dc.PhoneNumber, Convert.ToBase64String(Encoding.UTF8.GetBytes(dc.Name)), flags);
                     // At most maxPhoneNumbers entries are written even if the list somehow holds
                     // more.
                     if (++gci >= maxPhoneNumbers)
