@@ -388,9 +388,9 @@ namespace CalvaVan
             // again only on a change from accepted to rejected.
             if (status.ContainsKey("dpwd"))
             {
-                int intTmpVal;
-                Int32.TryParse(status["dpwd"], out intTmpVal);
-                isDevicePasswordOK = (intTmpVal == 1);
+                int dpwd;
+                Int32.TryParse(status["dpwd"], out dpwd);
+                isDevicePasswordOK = (dpwd == 1);
 
                 bool reshowPassword = false;
                 if (!isDevicePasswordOK && tblPassword.Visibility == Visibility.Hidden)
