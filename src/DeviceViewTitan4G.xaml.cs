@@ -85,8 +85,8 @@ namespace CalvaVan
             UpdateConfigLocal(tbPnr1, config, "pnr1");
             UpdateConfigLocal(tbPnr2, config, "pnr2");
 
-            UpdateConfigLocal(tbRingTIme, config, "ringTime");
-            UpdateConfigLocal(tbCallTIme, config, "callTime");
+            UpdateConfigLocal(tbRingTime, config, "ringTime");
+            UpdateConfigLocal(tbCallTime, config, "callTime");
 
             UpdateConfigLocal(tbOutTime, config, "outActTime");
             UpdateConfigLocal(tbRelayTime, config, "relActTime");
@@ -631,8 +631,8 @@ namespace CalvaVan
             UpdateConfigControl(tbPnr1, config, "pnr1");
             UpdateConfigControl(tbPnr2, config, "pnr2");
 
-            UpdateConfigControl(tbRingTIme, config, "ringTime");
-            UpdateConfigControl(tbCallTIme, config, "callTime");
+            UpdateConfigControl(tbRingTime, config, "ringTime");
+            UpdateConfigControl(tbCallTime, config, "callTime");
 
             UpdateConfigControl(tbOutTime, config, "outActTime");
             UpdateConfigControl(tbRelayTime, config, "relActTime");
