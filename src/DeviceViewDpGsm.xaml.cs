@@ -641,9 +641,9 @@ namespace CalvaVan
         private void btnFwUpdate_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
             FwUpdateSetupWindow.UpdateConfig updateConfig = new FwUpdateSetupWindow.UpdateConfig();
-            FwUpdateSetupWindow wifiSetupWindow = new FwUpdateSetupWindow(updateConfig);
+            FwUpdateSetupWindow fwUpdateSetupWindow = new FwUpdateSetupWindow(updateConfig);
 
-            if (wifiSetupWindow.ShowDialog() == true)
+            if (fwUpdateSetupWindow.ShowDialog() == true)
             {
                 OnFirmwareUpdateRequest(product, version, updateConfig.UpdateType, updateConfig.Filename);
             }
