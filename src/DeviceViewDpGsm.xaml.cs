@@ -320,30 +320,30 @@ namespace CalvaVan
         {
             // line split by length
             {
-                List<String> ret = Regex.Split(log, @"\r\n|\r|\n").ToList();
-                int ensureMinLen = 100;
-                bool isNeedSep = false;
+                List<String> lines = Regex.Split(log, @"\r\n|\r|\n").ToList();
+                int maxLineLen = 100;
+                bool isAllShort = false;
 
                 // A line longer than 100 characters is cut at 100 and the rest is inserted as the
                 // next line, then the scan starts over. Example: 250 chars gives 100, 100 and 50.
-                while (!isNeedSep)
+                while (!isAllShort)
                 {
-                    isNeedSep = true;
-                    for (int i = 0; i < ret.Count; i++)
+                    isAllShort = true;
+                    for (int i = 0; i < lines.Count; i++)
                     {
-                        if (ret[i].Length > ensureMinLen)
+                        if (lines[i].Length > maxLineLen)
                         {
-                            String end = ret[i].Substring(ensureMinLen);
-                            ret[i] = ret[i].Substring(0, ensureMinLen);
-                            ret.Insert(i + 1, end);
-                            isNeedSep = false;
+                            String end = lines[i].Substring(maxLineLen);
+                            lines[i] = lines[i].Substring(0, maxLineLen);
+                            lines.Insert(i + 1, end);
+                            isAllShort = false;
 
                             break;
                         }
                     }
                 }
 
-                log = String.Join("\r\n", ret.ToArray());
+                log = String.Join("\r\n", lines.ToArray());
             }
 
             tbLog.AppendText(DateTime.Now.ToString("HH:mm:ss") + ": " + log + "\r\n");
@@ -361,11 +361,11 @@ namespace CalvaVan
                 // selected, so the selection survives longer.
                 int len = tbLog.Text.Length - (size / 5) * 4;
 
-                String tmp = tbLog.Text.Remove(0, len);
+                String keptText = tbLog.Text.Remove(0, len);
 
                 tbLog.Clear();
 
-                tbLog.AppendText(tmp);
+                tbLog.AppendText(keptText);
             }
 
             // Auto-scroll is paused while the user has a selection, so reading or copying is not
