@@ -695,11 +695,11 @@ namespace CalvaVan
                 restart = false;
                 // The list is searched again after every removal because an ObservableCollection
                 // cannot be changed while it is being enumerated.
-                var obj = GateControlList.FirstOrDefault(x => x.IsSelected);
+                var selected = GateControlList.FirstOrDefault(x => x.IsSelected);
 
-                if (obj != null)
+                if (selected != null)
                 {
-                    GateControlList.Remove(obj);
+                    GateControlList.Remove(selected);
                     restart = true;
                     continue;
                 }
