@@ -250,7 +250,7 @@ namespace CalvaVan
                     // echo the old config without it overwriting the fields. If a file was loaded
                     // less than 3 s ago, the flags stay as they are so the loaded values are not
                     // replaced by device data.
-                    var task = new TaskFactory().StartNew(() => {
+                    new TaskFactory().StartNew(() => {
                         Thread.Sleep(3000);
                         bool isFlagOk = true;
 
