@@ -480,7 +480,7 @@ namespace CalvaVan
                     }
                     else
                     {
-                        tbGSMSignal.Text = $"-";
+                        tbGSMSignal.Text = "-";
                     }
 
                     localStatus["psig"] = status["psig"];
