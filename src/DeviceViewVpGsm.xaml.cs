@@ -998,7 +998,6 @@ namespace CalvaVan
             // This relies on the template nesting from the XAML style: the TextBox sits inside a
             // DatePickerTextBox, which sits inside a DatePicker.
             DatePickerTextBox datePickerTextBox = tbox.TemplatedParent as DatePickerTextBox;
-            Grid grid = datePickerTextBox.Parent as Grid;
             DatePicker datePicker = datePickerTextBox.TemplatedParent as DatePicker;
             datePicker.SelectedDate = dt;
         }
