@@ -396,7 +396,7 @@ namespace CalvaVan
             }
 
             int devConn = -1;
-            string modOp = null;
+            string mobOp = null;
             if (status.ContainsKey("dconn"))
             {
                 // dconn carries "state;operator" in one value. Older status reports send dconnp
@@ -405,7 +405,7 @@ namespace CalvaVan
                 if (s.Length >= 2)
                 {
                     int.TryParse(s[0], out devConn);
-                    modOp = s[1];
+                    mobOp = s[1];
                     localStatus["dconn"] = status["dconn"];
                 }
             }
@@ -418,7 +418,7 @@ namespace CalvaVan
 
                 if (status.ContainsKey("mobOp"))
                 {
-                    modOp = status["mobOp"];
+                    mobOp = status["mobOp"];
                 }
             }
 
@@ -426,34 +426,34 @@ namespace CalvaVan
             // untouched. State 1 means connecting, and state 2 shows the network generation.
             if (devConn >= 0)
             {
-                string dconnp = "-";
+                string connText = "-";
                 string op = "";
-                if (modOp != null)
+                if (mobOp != null)
                 {
-                    if (modOp.Length > 0)
-                        op = modOp;
+                    if (mobOp.Length > 0)
+                        op = mobOp;
                     // An empty operator string is still cached, but nothing is shown after the
                     // connection type.
-                    localStatus["modOp"] = modOp;
+                    localStatus["modOp"] = mobOp;
                 }
                 if (devConn == 1)
                 {
-                    dconnp = Translate.GetValue("statusDconnConnecting");
+                    connText = Translate.GetValue("statusDconnConnecting");
                 }
                 else if (devConn == 2)
                 {
                     if (status.ContainsKey("dtype"))
-                        dconnp = status["dtype"];
+                        connText = status["dtype"];
                     else if (Helper.isProductSingularW2G(product) || Helper.isProductIntercom(product) || Helper.isProductSsGSM(product) || Helper.isProductVpGSM(product) || Helper.isProductVpGPRS(product))
-                        dconnp = "2G";
+                        connText = "2G";
                     else if (Helper.isProductSingularW3G(product))
-                        dconnp = "3G";
+                        connText = "3G";
                     else if (Helper.isProductSingularW4G(product) || Helper.isProductVpVoLTE(product) || Helper.isProductVpVoLTE_M3(product) || Helper.isProductVpGPRS4G(product))
-                        dconnp = "4G";
+                        connText = "4G";
                 }
 
                 localStatus["dconnp"] = devConn.ToString();
-                tbDataConnection.Text = dconnp + " " + op;
+                tbDataConnection.Text = connText + " " + op;
             }
 
             if (status.ContainsKey("psig"))
@@ -461,14 +461,14 @@ namespace CalvaVan
                 int b;
                 if (int.TryParse(status["psig"], out b))
                 {
-                    int tb = 0;
+                    int connState = 0;
                     if (localStatus.ContainsKey("dconnp"))
-                        int.TryParse(localStatus["dconnp"], out tb);
+                        int.TryParse(localStatus["dconnp"], out connState);
 
                     // Signal is shown only while the data connection state is 2. The raw value is
                     // scaled from 0-31 to a percentage with integer division. For example, 31
                     // gives 100% and 15 gives 48%.
-                    if (tb == 2)
+                    if (connState == 2)
                         tbGSMSignal.Text = string.Format("{0}%", b * 100 / 31);
                     else
                         tbGSMSignal.Text = "-";
