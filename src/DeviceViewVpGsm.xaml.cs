@@ -369,9 +369,9 @@ namespace CalvaVan
             UpdateStatusControl(tbDevID, status, "gid");
             if (status.ContainsKey("dpwd"))
             {
-                int b;
-                int.TryParse(status["dpwd"], out b);
-                isDevicePasswordOK = b == 1;
+                int dpwd;
+                int.TryParse(status["dpwd"], out dpwd);
+                isDevicePasswordOK = dpwd == 1;
                 // The first password failure is the case where the password overlay is still
                 // hidden. Only then is the stored password cleared and focus moved to the input,
                 // so repeated status updates do not keep stealing focus.
@@ -401,11 +401,11 @@ namespace CalvaVan
             {
                 // dconn carries "state;operator" in one value. Older status reports send dconnp
                 // and mobOp separately, which are used only when dconn is absent.
-                string[] s = status["dconn"].Split(';');
-                if (s.Length >= 2)
+                string[] tokens = status["dconn"].Split(';');
+                if (tokens.Length >= 2)
                 {
-                    int.TryParse(s[0], out devConn);
-                    mobOp = s[1];
+                    int.TryParse(tokens[0], out devConn);
+                    mobOp = tokens[1];
                     localStatus["dconn"] = status["dconn"];
                 }
             }
@@ -458,8 +458,8 @@ namespace CalvaVan
 
             if (status.ContainsKey("psig"))
             {
-                int b;
-                if (int.TryParse(status["psig"], out b))
+                int psig;
+                if (int.TryParse(status["psig"], out psig))
                 {
                     int connState = 0;
                     if (localStatus.ContainsKey("dconnp"))
@@ -469,7 +469,7 @@ namespace CalvaVan
                     // scaled from 0-31 to a percentage with integer division. For example, 31
                     // gives 100% and 15 gives 48%.
                     if (connState == 2)
-                        tbGSMSignal.Text = string.Format("{0}%", b * 100 / 31);
+                        tbGSMSignal.Text = string.Format("{0}%", psig * 100 / 31);
                     else
                         tbGSMSignal.Text = "-";
 
@@ -484,14 +484,14 @@ namespace CalvaVan
                 string key = string.Format("i{0}", i + 1);
                 if (status.ContainsKey(key))
                 {
-                    int a;
-                    if (int.TryParse(status[key], out a))
+                    int state;
+                    if (int.TryParse(status[key], out state))
                     {
-                        Helper.SetImageFromResource(imgIn[i], (a != 0) ? "io_led_active.png" : "io_led_inactive.png");
-                        txtIn[i].Foreground = (a != 0) ? Brushes.White : Brushes.Black;
+                        Helper.SetImageFromResource(imgIn[i], (state != 0) ? "io_led_active.png" : "io_led_inactive.png");
+                        txtIn[i].Foreground = (state != 0) ? Brushes.White : Brushes.Black;
                         txtIn[i].SetBinding(
                             ToolTipProperty,
-                            Translate.GetBindingValue((a != 0) ? "statusACTIVE" : "statusINACTIVE"));
+                            Translate.GetBindingValue((state != 0) ? "statusACTIVE" : "statusINACTIVE"));
                         localStatus[key] = status[key]; // save for Closed block
                     }
                 }
@@ -499,12 +499,12 @@ namespace CalvaVan
 
             if (status.ContainsKey("hook"))
             {
-                int a;
-                if (int.TryParse(status["hook"], out a))
+                int hook;
+                if (int.TryParse(status["hook"], out hook))
                 {
                     tbLineState.SetBinding(
                         TextBlock.TextProperty,
-                        Translate.GetBindingValue((a != 0) ? "statusOFFHOOK" : "statusONHOOK"));
+                        Translate.GetBindingValue((hook != 0) ? "statusOFFHOOK" : "statusONHOOK"));
                     localStatus["hook"] = status["hook"]; // save for Closed block
                 }
             }
