@@ -230,16 +230,16 @@ namespace CalvaVan
         {
             // The relay is toggled from the last reported r1 state. If no state has been received,
             // or the value does not parse, the relay is treated as off and switched on.
-            int a = 0;
+            int relayState = 0;
             if (localStatus.ContainsKey("r1"))
             {
-                int.TryParse(localStatus["r1"], out a);
+                int.TryParse(localStatus["r1"], out relayState);
             }
 
-            Dictionary<string, string> d = new Dictionary<string, string>();
-            d["cmd_o1"] = a == 0 ? "1" : "0";
+            Dictionary<string, string> config = new Dictionary<string, string>();
+            config["cmd_o1"] = relayState == 0 ? "1" : "0";
 
-            OnSendData(this, d, false);
+            OnSendData(this, config, false);
         }
 
         private void btnOpen_Click(object sender, RoutedEventArgs e)
