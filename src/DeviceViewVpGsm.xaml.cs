@@ -196,18 +196,18 @@ namespace CalvaVan
                 // gives "1*13*1**5". Values longer than their width keep only their last
                 // characters, so the key length never changes. The decoder in OnConfig reads the
                 // fields back at offsets 1, 4 and 6.
-                string e = cf.Er + ("***" + cf.Code).Substring(cf.Code.Length)
+                string cidKey = cf.Er + ("***" + cf.Code).Substring(cf.Code.Length)
                     + ("**" + cf.Partition).Substring(cf.Partition.Length)
                     + ("***" + cf.Zone).Substring(cf.Zone.Length);
                 // T1..T4 go into bits 0-3 and S1..S4 into bits 4-7. For example, T1 with S1 gives
                 // 1 + 16 = 17. OnConfig decodes with the same masks.
-                int f = GetFlag(cf.T1, cf.T2, cf.T3, cf.T4, cf.S1, cf.S2, cf.S3, cf.S4);
+                int flags = GetFlag(cf.T1, cf.T2, cf.T3, cf.T4, cf.S1, cf.S2, cf.S3, cf.S4);
                 // '/' and ';' separate the fields and the entries of pnrsc, so the SMS text is
                 // quoted when it contains either one.
                 string s = FixSMS(cf.Sms);
                 // Every entry ends with ';', including the last. The empty piece after the final
                 // ';' is ignored on decode because it has fewer than two fields.
-                cids += string.Format("{0}/{1}/{2};", e, f, s);
+                cids += string.Format("{0}/{1}/{2};", cidKey, flags, s);
             }
             config["pnrsc"] = cids;
             return config;
@@ -582,20 +582,20 @@ namespace CalvaVan
                     foreach (string s in d)
                     {
                         // '/' is rewritten to ',' so the number and flags split the same way with
-                        // either separator. An entry without flags gets code 0, which means all
+                        // either separator. An entry without flags gets 0, which means all
                         // boxes are unchecked.
                         string[] a = s.Replace('/', ',').Split(',');
                         if (a.Length >= 1)
                         {
-                            int code = 0;
+                            int flags = 0;
                             if (a.Length >= 2)
-                                int.TryParse(a[1], out code);
+                                int.TryParse(a[1], out flags);
                             PhoneControlDesc pcd = new PhoneControlDesc()
                             {
                                 PhoneNumber = a[0],
-                                IsAck = ((code & 1) != 0),
-                                IsSmsFw = ((code & 2) != 0),
-                                IsTestSms = ((code & 4) != 0),
+                                IsAck = ((flags & 1) != 0),
+                                IsSmsFw = ((flags & 2) != 0),
+                                IsTestSms = ((flags & 4) != 0),
                             };
                             phones.Add(pcd);
                         }
@@ -630,19 +630,19 @@ namespace CalvaVan
                             try
                             {
                                 string sms = RestoreSMS(a[0]);
-                                int code = 0;
-                                int.TryParse(a[1], out code);
+                                int flags = 0;
+                                int.TryParse(a[1], out flags);
                                 PhoneNotificationDesc pcd = new PhoneNotificationDesc()
                                 {
-                                    T1 = ((code & 1) != 0),
-                                    T2 = ((code & 2) != 0),
-                                    T3 = ((code & 4) != 0),
-                                    T4 = ((code & 8) != 0),
+                                    T1 = ((flags & 1) != 0),
+                                    T2 = ((flags & 2) != 0),
+                                    T3 = ((flags & 4) != 0),
+                                    T4 = ((flags & 8) != 0),
                                     Sms = sms,
-                                    S1 = ((code & 16) != 0),
-                                    S2 = ((code & 32) != 0),
-                                    S3 = ((code & 64) != 0),
-                                    S4 = ((code & 128) != 0),
+                                    S1 = ((flags & 16) != 0),
+                                    S2 = ((flags & 32) != 0),
+                                    S3 = ((flags & 64) != 0),
+                                    S4 = ((flags & 128) != 0),
                                 };
                                 inputs.Add(pcd);
                             }
@@ -675,24 +675,24 @@ namespace CalvaVan
                                 // The fields are read at the fixed offsets written by
                                 // GetControlConfig: E/R at 0, code at 1-3, partition at 4-5 and
                                 // zone at 6-8. The '*' padding is then stripped.
-                                string ccc = a[0];
-                                int code = int.Parse(a[1]);
+                                string cidKey = a[0];
+                                int flags = int.Parse(a[1]);
                                 string sms = RestoreSMS(a[2]);
                                 CidFilterItem cfi = new CidFilterItem()
                                 {
-                                    Er = ccc.Substring(0, 1),
-                                    Code = ccc.Substring(1, 3).Replace("*", ""),
-                                    Zone = ccc.Substring(6, 3).Replace("*", ""),
-                                    Partition = ccc.Substring(4, 2).Replace("*", ""),
-                                    T1 = ((code & 1) != 0),
-                                    T2 = ((code & 2) != 0),
-                                    T3 = ((code & 4) != 0),
-                                    T4 = ((code & 8) != 0),
+                                    Er = cidKey.Substring(0, 1),
+                                    Code = cidKey.Substring(1, 3).Replace("*", ""),
+                                    Zone = cidKey.Substring(6, 3).Replace("*", ""),
+                                    Partition = cidKey.Substring(4, 2).Replace("*", ""),
+                                    T1 = ((flags & 1) != 0),
+                                    T2 = ((flags & 2) != 0),
+                                    T3 = ((flags & 4) != 0),
+                                    T4 = ((flags & 8) != 0),
                                     Sms = sms,
-                                    S1 = ((code & 16) != 0),
-                                    S2 = ((code & 32) != 0),
-                                    S3 = ((code & 64) != 0),
-                                    S4 = ((code & 128) != 0),
+                                    S1 = ((flags & 16) != 0),
+                                    S2 = ((flags & 32) != 0),
+                                    S3 = ((flags & 64) != 0),
+                                    S4 = ((flags & 128) != 0),
                                 };
                                 cids.Add(cfi);
                             }
