@@ -578,21 +578,21 @@ namespace CalvaVan
                 if (!localConfig.ContainsKey("pnrsp") || !config["pnrsp"].Equals(localConfig["pnrsp"]))
                 {
                     phones.Clear();
-                    string[] d = pnrsp.Split(';');
-                    foreach (string s in d)
+                    string[] entries = pnrsp.Split(';');
+                    foreach (string entry in entries)
                     {
                         // '/' is rewritten to ',' so the number and flags split the same way with
                         // either separator. An entry without flags gets 0, which means all
                         // boxes are unchecked.
-                        string[] a = s.Replace('/', ',').Split(',');
-                        if (a.Length >= 1)
+                        string[] fields = entry.Replace('/', ',').Split(',');
+                        if (fields.Length >= 1)
                         {
                             int flags = 0;
-                            if (a.Length >= 2)
-                                int.TryParse(a[1], out flags);
+                            if (fields.Length >= 2)
+                                int.TryParse(fields[1], out flags);
                             PhoneControlDesc pcd = new PhoneControlDesc()
                             {
-                                PhoneNumber = a[0],
+                                PhoneNumber = fields[0],
                                 IsAck = ((flags & 1) != 0),
                                 IsSmsFw = ((flags & 2) != 0),
                                 IsTestSms = ((flags & 4) != 0),
@@ -619,19 +619,19 @@ namespace CalvaVan
                 if (!localConfig.ContainsKey("pnrsi") || !config["pnrsi"].Equals(localConfig["pnrsi"]))
                 {
                     inputs.Clear();
-                    string[] d = Helper.SplitOutsideQuotes(pnrsi, ';');
-                    foreach (string s in d)
+                    string[] entries = Helper.SplitOutsideQuotes(pnrsi, ';');
+                    foreach (string entry in entries)
                     {
-                        string[] a = Helper.SplitOutsideQuotes(s, '/');
-                        if (a.Length >= 2)
+                        string[] fields = Helper.SplitOutsideQuotes(entry, '/');
+                        if (fields.Length >= 2)
                         {
                             // Any entry that fails to parse is dropped silently. The remaining
                             // entries still shift up into the earlier slots.
                             try
                             {
-                                string sms = RestoreSMS(a[0]);
+                                string sms = RestoreSMS(fields[0]);
                                 int flags = 0;
-                                int.TryParse(a[1], out flags);
+                                int.TryParse(fields[1], out flags);
                                 PhoneNotificationDesc pcd = new PhoneNotificationDesc()
                                 {
                                     T1 = ((flags & 1) != 0),
@@ -664,20 +664,20 @@ namespace CalvaVan
                 if (!localConfig.ContainsKey("pnrsc") || !config["pnrsc"].Equals(localConfig["pnrsc"]))
                 {
                     cids.Clear();
-                    string[] d = Helper.SplitOutsideQuotes(pnrsc, ';');
-                    foreach (string s in d)
+                    string[] entries = Helper.SplitOutsideQuotes(pnrsc, ';');
+                    foreach (string entry in entries)
                     {
-                        string[] a = Helper.SplitOutsideQuotes(s, '/');
-                        if (a.Length >= 2)
+                        string[] fields = Helper.SplitOutsideQuotes(entry, '/');
+                        if (fields.Length >= 2)
                         {
                             try
                             {
                                 // The fields are read at the fixed offsets written by
                                 // GetControlConfig: E/R at 0, code at 1-3, partition at 4-5 and
                                 // zone at 6-8. The '*' padding is then stripped.
-                                string cidKey = a[0];
-                                int flags = int.Parse(a[1]);
-                                string sms = RestoreSMS(a[2]);
+                                string cidKey = fields[0];
+                                int flags = int.Parse(fields[1]);
+                                string sms = RestoreSMS(fields[2]);
                                 CidFilterItem cfi = new CidFilterItem()
                                 {
                                     Er = cidKey.Substring(0, 1),
