@@ -123,23 +123,23 @@ namespace CalvaVan
         }
         private Dictionary<string, string> GetControlConfig()
         {
-            var conifg = new Dictionary<string, string>();
+            var config = new Dictionary<string, string>();
 
-            UpdateConfigLocal(nudRingTime, conifg, "ringTime");
-            UpdateConfigLocal(nudCallTime, conifg, "callTime");
-            UpdateConfigLocal(nudAlarmTime, conifg, "eto");
-            UpdateConfigLocal(nudSmsLimit, conifg, "smsLimit");
-            UpdateConfigLocal(nudCallLimit, conifg, "callLimit");
+            UpdateConfigLocal(nudRingTime, config, "ringTime");
+            UpdateConfigLocal(nudCallTime, config, "callTime");
+            UpdateConfigLocal(nudAlarmTime, config, "eto");
+            UpdateConfigLocal(nudSmsLimit, config, "smsLimit");
+            UpdateConfigLocal(nudCallLimit, config, "callLimit");
 
-            UpdateConfigLocal(cbInputReportIn1Type, conifg, "i1t", false, null, typeValues);
-            UpdateConfigLocal(nudInputReportIn1Sensitivity, conifg, "i1s");
+            UpdateConfigLocal(cbInputReportIn1Type, config, "i1t", false, null, typeValues);
+            UpdateConfigLocal(nudInputReportIn1Sensitivity, config, "i1s");
 
             // The alarm time is edited in seconds but stored in milliseconds, so 5 in the box is
             // sent as "5000". OnConfig divides by 1000 again when reading.
-            conifg["eto"] = (int.Parse(conifg["eto"]) * 1000).ToString();
+            config["eto"] = (int.Parse(config["eto"]) * 1000).ToString();
             // Sensitivity is edited as a decimal and stored in thousandths, truncated toward zero:
             // 0.3 becomes "300", and 0.0015 becomes "1".
-            conifg["i1s"] = ((int)(decimal.Parse(conifg["i1s"]) * 1000)).ToString();
+            config["i1s"] = ((int)(decimal.Parse(config["i1s"]) * 1000)).ToString();
 
             var dataPhoneNumbers = "";
             // Each recipient is written as "number/flags". Entries are joined by ';' and the
@@ -151,7 +151,7 @@ namespace CalvaVan
             // The flags use bit 0 for ack and bit 1 for SMS forward. For example "+3612345/3"
             // means both are on. OnConfig reads the same bits back, plus bit 2, which no checkbox
             // here sets.
-            conifg["pnrsp"] = dataPhoneNumbers;
+            config["pnrsp"] = dataPhoneNumbers;
 
             var dataInput = "";
             // This is the alarm entry, written as "message/flags". Bits 0-3 are calls to
@@ -161,21 +161,21 @@ namespace CalvaVan
             // This is the restore entry in the same layout. It must stay second because OnConfig
             // maps the second group to the restore controls.
             dataInput += string.Format("{0}/{1}", FixSMS(tbInputReportIn1RestoreSmsMessage.Text), GetFlag(cbInputReportIn1RestoreCall1, cbInputReportIn1RestoreCall2, cbInputReportIn1RestoreCall3, cbInputReportIn1RestoreCall4, cbInputReportIn1RestoreSms1, cbInputReportIn1RestoreSms2, cbInputReportIn1RestoreSms3, cbInputReportIn1RestoreSms4));
-            conifg["pnrsi"] = dataInput;
+            config["pnrsi"] = dataInput;
 
-            UpdateConfigLocal(tbPINCode, conifg, "pin");
-            UpdateConfigLocal(tbGPRSAPN, conifg, "apn");
-            UpdateConfigLocal(tbAPNUser, conifg, "apnun");
-            UpdateConfigLocal(tbAPNPass, conifg, "apnpw");
+            UpdateConfigLocal(tbPINCode, config, "pin");
+            UpdateConfigLocal(tbGPRSAPN, config, "apn");
+            UpdateConfigLocal(tbAPNUser, config, "apnun");
+            UpdateConfigLocal(tbAPNPass, config, "apnpw");
 
-            UpdateConfigLocal(cbAudioProfile, conifg, "audProfile", true);
+            UpdateConfigLocal(cbAudioProfile, config, "audProfile", true);
             // The combo index is zero-based but the stored profile is one-based, so items 0..2 are
             // sent as "1".."3". OnConfig subtracts 1 to restore the index.
-            conifg["audProfile"] = (int.Parse(conifg["audProfile"]) + 1).ToString();
-            UpdateConfigLocal(cbIsAutoDial, conifg, "isAutoDialEN", true);
-            UpdateConfigLocal(tbAutoDialPnr, conifg, "autoDialPnr");
+            config["audProfile"] = (int.Parse(config["audProfile"]) + 1).ToString();
+            UpdateConfigLocal(cbIsAutoDial, config, "isAutoDialEN", true);
+            UpdateConfigLocal(tbAutoDialPnr, config, "autoDialPnr");
 
-            return conifg;
+            return config;
         }
 
         private void btnReset_Click(object sender, RoutedEventArgs e)
@@ -187,9 +187,9 @@ namespace CalvaVan
                 FactoryReset();
                 return;
             }
-            var conifg = new Dictionary<string, string>();
-            conifg["cmd_rst"] = "1";
-            OnSendData(this, conifg);
+            var config = new Dictionary<string, string>();
+            config["cmd_rst"] = "1";
+            OnSendData(this, config);
         }
 
         private void btnRelay1_Click(object sender, RoutedEventArgs e)
@@ -199,11 +199,11 @@ namespace CalvaVan
                 int.TryParse(localStatus["r1"], out status);
             }
 
-            var conifg = new Dictionary<string, string>();
+            var config = new Dictionary<string, string>();
             // The relay is toggled from the last reported state. If "r1" was never reported, or
             // failed to parse, status is 0 and "1" is sent.
-            conifg["cmd_o1"] = (status == 0 ? "1" : "0");
-            OnSendData(this, conifg);
+            config["cmd_o1"] = (status == 0 ? "1" : "0");
+            OnSendData(this, config);
         }
 
         private void btnOpen_Click(object sender, RoutedEventArgs e)
@@ -252,8 +252,8 @@ namespace CalvaVan
         }
         private void btnProg_Click(object sender, RoutedEventArgs e)
         {
-            var conifg = GetControlConfig();
-            OnSendData(this, conifg);
+            var config = GetControlConfig();
+            OnSendData(this, config);
             // For firmware below the supported version, an explicit command follows the data. The
             // doubled braces produce literal braces: modL("p_cmd_process", "{gfc: 1}").
             if (!Helper.IsSupportedVersion(version)) {
@@ -677,18 +677,18 @@ namespace CalvaVan
             bool? result = wifiSetupWindow.ShowDialog();
             if (result == true)
             {
-                var conifg = new Dictionary<string, string>();
+                var config = new Dictionary<string, string>();
                 // The dialog index is zero-based while the device keys are one-based: Idx 0 writes
                 // "ap1" and "pw1".
-                conifg[string.Format("ap{0}", wifiConfig.Idx + 1)] = wifiConfig.AccessPoint;
-                conifg[string.Format("pw{0}", wifiConfig.Idx + 1)] = wifiConfig.Password;
+                config[string.Format("ap{0}", wifiConfig.Idx + 1)] = wifiConfig.AccessPoint;
+                config[string.Format("pw{0}", wifiConfig.Idx + 1)] = wifiConfig.Password;
                 // The MAC key is sent only when the dialog supplies one, so an existing value on
                 // the device is not overwritten with empty text.
                 if (wifiConfig.Mac != null)
                 {
-                    conifg[string.Format("mac{0}", wifiConfig.Idx + 1)] = wifiConfig.Mac;
+                    config[string.Format("mac{0}", wifiConfig.Idx + 1)] = wifiConfig.Mac;
                 }
-                OnSendData(this, conifg);
+                OnSendData(this, config);
             }
         }
 
@@ -805,27 +805,27 @@ namespace CalvaVan
         {
             OnLog("Pause AT commands");
 
-            var conifg = new Dictionary<string, string>();
-            conifg["cmd_ate"] = "0;pause";
-            OnSendData(this, conifg);
+            var config = new Dictionary<string, string>();
+            config["cmd_ate"] = "0;pause";
+            OnSendData(this, config);
         }
 
         private void btnPhoneContinue_Click(object sender, RoutedEventArgs e)
         {
             OnLog("Continue AT commands");
 
-            var conifg = new Dictionary<string, string>();
-            conifg["cmd_ate"] = "0;cont";
-            OnSendData(this, conifg);
+            var config = new Dictionary<string, string>();
+            config["cmd_ate"] = "0;cont";
+            OnSendData(this, config);
         }
 
         private void btnPhonePwrKey_Click(object sender, RoutedEventArgs e)
         {
             OnLog("PWRKEY impulse (3 seconds)");
 
-            var conifg = new Dictionary<string, string>();
-            conifg["cmd_ate"] = "0;pwrkey";
-            OnSendData(this, conifg);
+            var config = new Dictionary<string, string>();
+            config["cmd_ate"] = "0;pwrkey";
+            OnSendData(this, config);
         }
 
         private void StartAt()
@@ -836,10 +836,10 @@ namespace CalvaVan
             {
                 OnLog("Send AT: " + s);
 
-                var conifg = new Dictionary<string, string>();
+                var config = new Dictionary<string, string>();
                 // Percent escapes are decoded, so "%0D" in the box is sent as a carriage return.
-                conifg["cmd_cat"] = Uri.UnescapeDataString(s);
-                OnSendData(this, conifg);
+                config["cmd_cat"] = Uri.UnescapeDataString(s);
+                OnSendData(this, config);
             }
         }
 
@@ -859,9 +859,9 @@ namespace CalvaVan
         {
             OnLog("Enable AT log");
 
-            var conifg = new Dictionary<string, string>();
-            conifg["cmd_ate"] = "0";
-            OnSendData(this, conifg);
+            var config = new Dictionary<string, string>();
+            config["cmd_ate"] = "0";
+            OnSendData(this, config);
 
             // The AT command panel is revealed only on firmware at or above that version. The log
             // itself is enabled regardless.
@@ -884,9 +884,9 @@ namespace CalvaVan
         {
             OnLog("Enable discovery");
 
-            var conifg = new Dictionary<string, string>();
-            conifg["cmd_disc"] = "1";
-            OnSendData(this, conifg);
+            var config = new Dictionary<string, string>();
+            config["cmd_disc"] = "1";
+            OnSendData(this, config);
         }
 
         ICommand startDiscoveryCommand;
@@ -933,20 +933,20 @@ namespace CalvaVan
         }
 
         private void btnLineState_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) {
-            RingSignalWindow.RingSignalConfig config = new RingSignalWindow.RingSignalConfig();
+            RingSignalWindow.RingSignalConfig ringSignalConfig = new RingSignalWindow.RingSignalConfig();
             // If the device never reported a value, these defaults are offered in the dialog.
-            config.Hz = localConfig.ContainsKey("ringHz") ? localConfig["ringHz"] : "25";
-            config.Signal = localConfig.ContainsKey("ringSig") ? localConfig["ringSig"] : "1250";
-            config.Off = localConfig.ContainsKey("ringOff") ? localConfig["ringOff"] : "3750";
-            RingSignalWindow window = new RingSignalWindow(config);
+            ringSignalConfig.Hz = localConfig.ContainsKey("ringHz") ? localConfig["ringHz"] : "25";
+            ringSignalConfig.Signal = localConfig.ContainsKey("ringSig") ? localConfig["ringSig"] : "1250";
+            ringSignalConfig.Off = localConfig.ContainsKey("ringOff") ? localConfig["ringOff"] : "3750";
+            RingSignalWindow window = new RingSignalWindow(ringSignalConfig);
             if (window.ShowDialog() == true) {
-                var conifg = new Dictionary<string, string>();
-                conifg["ringHz"] = config.Hz;
-                conifg["ringSig"] = config.Signal;
-                conifg["ringOff"] = config.Off;
+                var config = new Dictionary<string, string>();
+                config["ringHz"] = ringSignalConfig.Hz;
+                config["ringSig"] = ringSignalConfig.Signal;
+                config["ringOff"] = ringSignalConfig.Off;
                 // Only the three ring keys are sent. The localConfig values are refreshed when the
                 // device echoes them back.
-                OnSendData(this, conifg);
+                OnSendData(this, config);
             }
         }
 
