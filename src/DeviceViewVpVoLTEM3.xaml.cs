@@ -617,10 +617,10 @@ namespace CalvaVan
                     pList.Clear();
                     string[] groups = Helper.SplitOutsideQuotes(data, ';');
                     foreach (var group in groups) {
-                        string[] parts2 = Helper.SplitOutsideQuotes(group, '/');
+                        string[] parts = Helper.SplitOutsideQuotes(group, '/');
                         // Groups without a '/' cannot carry flags and are dropped. A dropped first
                         // group shifts the restore entry into the alarm row.
-                        if (parts2.Length < 2)
+                        if (parts.Length < 2)
                         {
                             continue;
                         }
@@ -628,9 +628,9 @@ namespace CalvaVan
                         {
                             // Surrounding quotes are removed from the message before it is shown,
                             // matching the quoting done by FixSMS.
-                            string sms = RestoreSMS(parts2[0]);
+                            string sms = RestoreSMS(parts[0]);
                             int flags = 0;
-                            int.TryParse(parts2[1], out flags);
+                            int.TryParse(parts[1], out flags);
                             pList.Add(new PhoneNotificationDesc() {
                                 T1 = (flags & 0x01) != 0,
                                 T2 = (flags & 0x02) != 0,
