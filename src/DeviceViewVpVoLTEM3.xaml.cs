@@ -56,13 +56,12 @@ namespace CalvaVan
                 // Loaded uses this.
                 if (isChangeFlag) {
                     // Přepíše updateConfig o stav naposledy obdržený od zařízení po 3 s.
-                    var task = new Task(() => {
+                    new Task(() => {
                         // This runs on a pool thread; the two flags are set on the UI thread, and only
                         // if no edit marked the button during the wait.
                         System.Threading.Thread.Sleep(3000);
                         AllowUpdateConfigUnlessEdited(btnProg);
-                    });
-                    task.Start();
+                    }).Start();
                 }
             }
         }
@@ -257,8 +256,7 @@ namespace CalvaVan
             // For firmware below the supported version, an explicit command follows the data. The
             // doubled braces produce literal braces: modL("p_cmd_process", "{gfc: 1}").
             if (!Helper.IsSupportedVersion(version)) {
-                string param = string.Format("modL(\"p_cmd_process\", \"{{{0}: {1}}}\")", "gfc", "1");
-                OnSendCommand(param);
+                OnSendCommand(string.Format("modL(\"p_cmd_process\", \"{{{0}: {1}}}\")", "gfc", "1"));
             }
             // The button is cleared after sending, and the 3 s delay lets the device report its
             // new state before config updates resume.
@@ -674,8 +672,7 @@ namespace CalvaVan
         {
             WifiSetupWindow.WifiConfig wifiConfig = new WifiSetupWindow.WifiConfig();
             WifiSetupWindow wifiSetupWindow = new WifiSetupWindow(wifiConfig);
-            bool? result = wifiSetupWindow.ShowDialog();
-            if (result == true)
+            if (wifiSetupWindow.ShowDialog() == true)
             {
                 var config = new Dictionary<string, string>();
                 // The dialog index is zero-based while the device keys are one-based: Idx 0 writes
@@ -695,8 +692,7 @@ namespace CalvaVan
         private void btnFwUpdate_MouseLeftButtonDown(object sender, MouseButtonEventArgs e) {
             FwUpdateSetupWindow.UpdateConfig updateConfig = new FwUpdateSetupWindow.UpdateConfig();
             FwUpdateSetupWindow fwUpdateSetupWindow = new FwUpdateSetupWindow(updateConfig);
-            bool? result = fwUpdateSetupWindow.ShowDialog();
-            if(result == true) {
+            if(fwUpdateSetupWindow.ShowDialog() == true) {
                 OnFirmwareUpdateRequest(product, version, updateConfig.UpdateType, updateConfig.Filename);
             }
         }
