@@ -910,7 +910,6 @@ namespace CalvaVan
             // This depends on the DatePickerTextBox template defined in the XAML, in which this
             // TextBox is the PART_TextBox inside it.
             DatePickerTextBox dpTb = tb.TemplatedParent as DatePickerTextBox;
-            Grid g = dpTb.Parent as Grid;
             DatePicker dp = dpTb.TemplatedParent as DatePicker;
             dp.SelectedDate = dateTime;
         }
