@@ -515,36 +515,36 @@ namespace CalvaVan
                 }
             }
 
-            Image[] imgs = new Image[] { imgIn1, imgIn2 };
-            TextBlock[] tbls = new TextBlock[] { tbIn1, tbIn2 };
-            for (var i = 0; i < imgs.Length; i++)
+            Image[] inputImgs = new Image[] { imgIn1, imgIn2 };
+            TextBlock[] inputTbls = new TextBlock[] { tbIn1, tbIn2 };
+            for (var i = 0; i < inputImgs.Length; i++)
             {
                 string key = string.Format("i{0}", i + 1);
                 if (status.ContainsKey(key))
                 {
                     if (int.TryParse(status[key], out var value))
                     {
-                        Helper.SetImageFromResource(imgs[i], (value != 0) ? ("io_led_active.png") : ("io_led_inactive.png"));
-                        tbls[i].Foreground = (value != 0) ? (Brushes.White) : (Brushes.Black);
-                        tbls[i].SetBinding(ToolTipProperty, Translate.GetBindingValue((value != 0) ? ("statusACTIVE") : ("statusINACTIVE")));
+                        Helper.SetImageFromResource(inputImgs[i], (value != 0) ? ("io_led_active.png") : ("io_led_inactive.png"));
+                        inputTbls[i].Foreground = (value != 0) ? (Brushes.White) : (Brushes.Black);
+                        inputTbls[i].SetBinding(ToolTipProperty, Translate.GetBindingValue((value != 0) ? ("statusACTIVE") : ("statusINACTIVE")));
                         // Keep as local status due to state probed periodically
                         localStatus[key] = status[key];
                     }
                 }
             }
 
-            Image[] imgs1 = new Image[] { imgOut1 };
-            TextBlock[] tbls1 = new TextBlock[] { tbOut1 };
-            for (var i = 0; i < imgs1.Length; i++)
+            Image[] outputImgs = new Image[] { imgOut1 };
+            TextBlock[] outputTbls = new TextBlock[] { tbOut1 };
+            for (var i = 0; i < outputImgs.Length; i++)
             {
                 string key = string.Format("r{0}", i + 1);
                 if (status.ContainsKey(key))
                 {
                     if (int.TryParse(status[key], out var value))
                     {
-                        Helper.SetImageFromResource(imgs1[i], (value != 0) ? ("io_led_active.png") : ("io_led_inactive.png"));
-                        tbls1[i].Foreground = (value != 0) ? (Brushes.White) : (Brushes.Black);
-                        tbls1[i].SetBinding(ToolTipProperty, Translate.GetBindingValue((value != 0) ? ("statusACTIVE") : ("statusINACTIVE")));
+                        Helper.SetImageFromResource(outputImgs[i], (value != 0) ? ("io_led_active.png") : ("io_led_inactive.png"));
+                        outputTbls[i].Foreground = (value != 0) ? (Brushes.White) : (Brushes.Black);
+                        outputTbls[i].SetBinding(ToolTipProperty, Translate.GetBindingValue((value != 0) ? ("statusACTIVE") : ("statusINACTIVE")));
                         // Keep as local status due to state probed periodically
                         localStatus[key] = status[key];
                     }
