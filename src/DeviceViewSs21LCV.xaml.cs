@@ -977,12 +977,12 @@ namespace CalvaVan
                     // 16-bit samples, so each sample in the byte stream is one short and 16000
                     // bytes hold one second.
                     // Disposing the chain closes the decoder and releases the file.
-                    MemoryStream tmpFs = new MemoryStream();
+                    MemoryStream pcmStream = new MemoryStream();
                     using (CSCore.IWaveSource audio = CSCore.Codecs.CodecFactory.Instance.GetCodec(dlg.FileName).ToSampleSource().ToMono().ChangeSampleRate(sampleRate).ToWaveSource(16))
                     {
-                        audio.WriteToStream(tmpFs);
+                        audio.WriteToStream(pcmStream);
                     }
-                    byte[] audioData = tmpFs.ToArray();
+                    byte[] audioData = pcmStream.ToArray();
                     const int limitSecond = 10;
                     // Keeps at most 10 seconds: 8000 samples * 2 bytes * 10 = 160000 bytes; longer
                     // audio is cut, not rejected.
