@@ -1020,11 +1020,11 @@ namespace CalvaVan
                     // A last write with offset equal to the total length and an empty payload
                     // follows every chunk, so it is always sent once the chunks have gone out,
                     // even for an empty file.
-                    Dictionary<string, string> config1 = new Dictionary<string, string>
+                    Dictionary<string, string> endConfig = new Dictionary<string, string>
                     {
                         ["cmd_file"] = string.Format("write,{0},b64,{1},{2},", filename, base64data.Length, base64data.Length),
                     };
-                    OnSendData(this, config1);
+                    OnSendData(this, endConfig);
                 }
             }
             else
