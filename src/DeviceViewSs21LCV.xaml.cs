@@ -65,7 +65,7 @@ namespace CalvaVan
                 // on load.
                 if (isChangeFlag)
                 {
-                    var task = new System.Threading.Tasks.TaskFactory().StartNew(() =>
+                    new System.Threading.Tasks.TaskFactory().StartNew(() =>
                     {
                         System.Threading.Thread.Sleep(3000);
                         AllowUpdateConfigUnlessEdited(btnProg);
@@ -318,8 +318,7 @@ namespace CalvaVan
             // the config itself has been sent.
             if (!Helper.IsSupportedVersion(version))
             {
-                string configText = string.Format("modL(\"p_cmd_process\", \"{{{0}: {1}}}\")", "gfc", "1");
-                OnSendCommand(configText);
+                OnSendCommand(string.Format("modL(\"p_cmd_process\", \"{{{0}: {1}}}\")", "gfc", "1"));
             }
             SetProgButton(false);
         }
@@ -1047,8 +1046,7 @@ namespace CalvaVan
         {
             if (Helper.IsSupportedVersion(version, "v3.1.1071"))
             {
-                MessageBoxResult result = MessageBox.Show(Translate.GetValue("msgDeleteAudioContent"), Translate.GetValue("msgDeleteAudioTitle"), MessageBoxButton.YesNo);
-                if (result == MessageBoxResult.Yes)
+                if (MessageBox.Show(Translate.GetValue("msgDeleteAudioContent"), Translate.GetValue("msgDeleteAudioTitle"), MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                 {
                     string filename = string.Format("in{0}.pcmu", idx);
                     Dictionary<string, string> config = new Dictionary<string, string>
