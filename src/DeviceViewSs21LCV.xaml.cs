@@ -884,7 +884,6 @@ namespace CalvaVan
             }
 
             System.Windows.Controls.Primitives.DatePickerTextBox datePickerTextBox = tb.TemplatedParent as System.Windows.Controls.Primitives.DatePickerTextBox;
-            Grid grid = datePickerTextBox.Parent as Grid;
             DatePicker datePicker = datePickerTextBox.TemplatedParent as DatePicker;
             datePicker.SelectedDate = selectedDate;
         }
