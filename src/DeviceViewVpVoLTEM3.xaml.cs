@@ -361,7 +361,7 @@ namespace CalvaVan
             // Dconn
             {
                 int type = -1;
-                string textType = null;
+                string operatorName = null;
                 if (status.ContainsKey("dconn"))
                 {
                     // "dconn" is expected as "type;operator". With fewer than two parts it is
@@ -370,7 +370,7 @@ namespace CalvaVan
                     if (dconn.Length >= 2)
                     {
                         int.TryParse(dconn[0], out type);
-                        textType = dconn[1];
+                        operatorName = dconn[1];
                         localStatus["dconn"] = status["dconn"];
                     }
                 }
@@ -379,7 +379,7 @@ namespace CalvaVan
                     if (status.ContainsKey("dconnp"))
                         int.TryParse(status["dconnp"], out type);
                     if (status.ContainsKey("mobOp"))
-                        textType = status["mobOp"];
+                        operatorName = status["mobOp"];
                 }
                 // A type of -1 means no usable type arrived in this message, so the shown
                 // connection text is left as it was.
@@ -387,12 +387,12 @@ namespace CalvaVan
                 {
                     string s = "-";
                     string op = "";
-                    if (textType != null)
+                    if (operatorName != null)
                     {
-                        if(textType.Length > 0) {
-                            op = textType;
+                        if(operatorName.Length > 0) {
+                            op = operatorName;
                         }
-                        localStatus["modOp"] = textType;
+                        localStatus["modOp"] = operatorName;
                     }
                     if (type == 1)
                     {
