@@ -901,7 +901,6 @@ namespace CalvaVan
             }
 
             var dpTextBox = dptb.TemplatedParent as DatePickerTextBox;
-            var grid = dpTextBox.Parent as Grid;
             var picker = dpTextBox.TemplatedParent as DatePicker;
             picker.SelectedDate = selectedDate;
         }
