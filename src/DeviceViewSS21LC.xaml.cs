@@ -912,8 +912,8 @@ namespace CalvaVan
 
         private void btnQR_Click(object sender, RoutedEventArgs e)
         {
-            var wlw = new QrCodeWindow(tbDevID.Text, oemCode);
-            wlw.ShowDialog();
+            var qrWindow = new QrCodeWindow(tbDevID.Text, oemCode);
+            qrWindow.ShowDialog();
         }
     }
 }
