@@ -726,16 +726,16 @@ namespace CalvaVan
             var wlw = new WifiSetupWindow(cfg);
             if (wlw.ShowDialog().GetValueOrDefault())
             {
-                var btncfg = new Dictionary<string, string>();
-                btncfg[string.Format("ap{0}", cfg.Idx + 1)] = cfg.AccessPoint;
-                btncfg[string.Format("pw{0}", cfg.Idx + 1)] = cfg.Password;
+                var data = new Dictionary<string, string>();
+                data[string.Format("ap{0}", cfg.Idx + 1)] = cfg.AccessPoint;
+                data[string.Format("pw{0}", cfg.Idx + 1)] = cfg.Password;
 
                 if (cfg.Mac != null)
                 {
-                    btncfg[string.Format("mac{0}", cfg.Idx + 1)] = cfg.Mac;
+                    data[string.Format("mac{0}", cfg.Idx + 1)] = cfg.Mac;
                 }
 
-                OnSendData(this, btncfg, false);
+                OnSendData(this, data, false);
             }
         }
 
