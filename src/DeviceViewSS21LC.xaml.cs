@@ -184,20 +184,20 @@ namespace CalvaVan
             }
 
             {
-                string pnrs = "";
+                string pnrsr = "";
                 // Names are base64-encoded so that any ',' or ';' typed into a name cannot break
                 // the list separators. Eight entries are written, and empty rows are kept so that
                 // positions stay fixed.
-                pnrs += string.Format("{0},{1};", tbCallRelayControlPhone1.Text, Convert.ToBase64String(Encoding.UTF8.GetBytes(tbCallRelayControlName1.Text)));
-                pnrs += string.Format("{0},{1};", tbCallRelayControlPhone2.Text, Convert.ToBase64String(Encoding.UTF8.GetBytes(tbCallRelayControlName2.Text)));
-                pnrs += string.Format("{0},{1};", tbCallRelayControlPhone3.Text, Convert.ToBase64String(Encoding.UTF8.GetBytes(tbCallRelayControlName3.Text)));
-                pnrs += string.Format("{0},{1};", tbCallRelayControlPhone4.Text, Convert.ToBase64String(Encoding.UTF8.GetBytes(tbCallRelayControlName4.Text)));
-                pnrs += string.Format("{0},{1};", tbCallRelayControlPhone5.Text, Convert.ToBase64String(Encoding.UTF8.GetBytes(tbCallRelayControlName5.Text)));
-                pnrs += string.Format("{0},{1};", tbCallRelayControlPhone6.Text, Convert.ToBase64String(Encoding.UTF8.GetBytes(tbCallRelayControlName6.Text)));
-                pnrs += string.Format("{0},{1};", tbCallRelayControlPhone7.Text, Convert.ToBase64String(Encoding.UTF8.GetBytes(tbCallRelayControlName7.Text)));
-                pnrs += string.Format("{0},{1}", tbCallRelayControlPhone8.Text, Convert.ToBase64String(Encoding.UTF8.GetBytes(tbCallRelayControlName8.Text)));
+                pnrsr += string.Format("{0},{1};", tbCallRelayControlPhone1.Text, Convert.ToBase64String(Encoding.UTF8.GetBytes(tbCallRelayControlName1.Text)));
+                pnrsr += string.Format("{0},{1};", tbCallRelayControlPhone2.Text, Convert.ToBase64String(Encoding.UTF8.GetBytes(tbCallRelayControlName2.Text)));
+                pnrsr += string.Format("{0},{1};", tbCallRelayControlPhone3.Text, Convert.ToBase64String(Encoding.UTF8.GetBytes(tbCallRelayControlName3.Text)));
+                pnrsr += string.Format("{0},{1};", tbCallRelayControlPhone4.Text, Convert.ToBase64String(Encoding.UTF8.GetBytes(tbCallRelayControlName4.Text)));
+                pnrsr += string.Format("{0},{1};", tbCallRelayControlPhone5.Text, Convert.ToBase64String(Encoding.UTF8.GetBytes(tbCallRelayControlName5.Text)));
+                pnrsr += string.Format("{0},{1};", tbCallRelayControlPhone6.Text, Convert.ToBase64String(Encoding.UTF8.GetBytes(tbCallRelayControlName6.Text)));
+                pnrsr += string.Format("{0},{1};", tbCallRelayControlPhone7.Text, Convert.ToBase64String(Encoding.UTF8.GetBytes(tbCallRelayControlName7.Text)));
+                pnrsr += string.Format("{0},{1}", tbCallRelayControlPhone8.Text, Convert.ToBase64String(Encoding.UTF8.GetBytes(tbCallRelayControlName8.Text)));
 
-                config["pnrsr"] = pnrs;
+                config["pnrsr"] = pnrsr;
             }
 
             return config;
