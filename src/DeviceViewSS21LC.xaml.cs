@@ -661,12 +661,12 @@ namespace CalvaVan
 
             if (config.ContainsKey("pnrsr"))
             {
-                var notifications = new List<GateControlDesc>();
-                var pnrsStr = config["pnrsr"];
+                var relayControls = new List<GateControlDesc>();
+                var pnrsrStr = config["pnrsr"];
                 if (!localConfig.ContainsKey("pnrsr") || !config["pnrsr"].Equals(localConfig["pnrsr"]))
                 {
-                    notifications.Clear();
-                    var allParts = pnrsStr.Split(';');
+                    relayControls.Clear();
+                    var allParts = pnrsrStr.Split(';');
                     foreach (var onePart in allParts)
                     {
                         var parts = onePart.Split(',');
@@ -678,20 +678,20 @@ namespace CalvaVan
                                 Name = (parts.Length >= 2) ? Encoding.UTF8.GetString(Convert.FromBase64String(parts[1])) : ""
                             };
 
-                            notifications.Add(nc);
+                            relayControls.Add(nc);
                         }
                     }
 
-                    localConfig["pnrsr"] = pnrsStr;
+                    localConfig["pnrsr"] = pnrsrStr;
 
-                    FillRelayControlSettings(notifications.Count > 0 ? notifications[0] : null, tbCallRelayControlPhone1, tbCallRelayControlName1);
-                    FillRelayControlSettings(notifications.Count > 1 ? notifications[1] : null, tbCallRelayControlPhone2, tbCallRelayControlName2);
-                    FillRelayControlSettings(notifications.Count > 2 ? notifications[2] : null, tbCallRelayControlPhone3, tbCallRelayControlName3);
-                    FillRelayControlSettings(notifications.Count > 3 ? notifications[3] : null, tbCallRelayControlPhone4, tbCallRelayControlName4);
-                    FillRelayControlSettings(notifications.Count > 4 ? notifications[4] : null, tbCallRelayControlPhone5, tbCallRelayControlName5);
-                    FillRelayControlSettings(notifications.Count > 5 ? notifications[5] : null, tbCallRelayControlPhone6, tbCallRelayControlName6);
-                    FillRelayControlSettings(notifications.Count > 6 ? notifications[6] : null, tbCallRelayControlPhone7, tbCallRelayControlName7);
-                    FillRelayControlSettings(notifications.Count > 7 ? notifications[7] : null, tbCallRelayControlPhone8, tbCallRelayControlName8);
+                    FillRelayControlSettings(relayControls.Count > 0 ? relayControls[0] : null, tbCallRelayControlPhone1, tbCallRelayControlName1);
+                    FillRelayControlSettings(relayControls.Count > 1 ? relayControls[1] : null, tbCallRelayControlPhone2, tbCallRelayControlName2);
+                    FillRelayControlSettings(relayControls.Count > 2 ? relayControls[2] : null, tbCallRelayControlPhone3, tbCallRelayControlName3);
+                    FillRelayControlSettings(relayControls.Count > 3 ? relayControls[3] : null, tbCallRelayControlPhone4, tbCallRelayControlName4);
+                    FillRelayControlSettings(relayControls.Count > 4 ? relayControls[4] : null, tbCallRelayControlPhone5, tbCallRelayControlName5);
+                    FillRelayControlSettings(relayControls.Count > 5 ? relayControls[5] : null, tbCallRelayControlPhone6, tbCallRelayControlName6);
+                    FillRelayControlSettings(relayControls.Count > 6 ? relayControls[6] : null, tbCallRelayControlPhone7, tbCallRelayControlName7);
+                    FillRelayControlSettings(relayControls.Count > 7 ? relayControls[7] : null, tbCallRelayControlPhone8, tbCallRelayControlName8);
                 }
             }
 
