@@ -161,11 +161,11 @@ namespace CalvaVan
 
             // The UI shows seconds and the device stores milliseconds. For example, 5 becomes
             // 5000. The value has to be parsed back from the string that UpdateConfigLocal wrote.
-            config["eto"] = ((int.Parse(config["eto"])) * 1000).ToString();
+            config["eto"] = (int.Parse(config["eto"]) * 1000).ToString();
             // Decimal seconds go to whole milliseconds, and the cast truncates. For example, 1.25
             // becomes 1250 and 0.0005 becomes 0.
-            config["i1s"] = ((int)((decimal.Parse(config["i1s"])) * 1000)).ToString();
-            config["i2s"] = ((int)((decimal.Parse(config["i2s"])) * 1000)).ToString();
+            config["i1s"] = ((int)(decimal.Parse(config["i1s"]) * 1000)).ToString();
+            config["i2s"] = ((int)(decimal.Parse(config["i2s"]) * 1000)).ToString();
 
             UpdateConfigLocal(tbIn1Sms, config, "i1Name");
             UpdateConfigLocal(tbIn2Sms, config, "i2Name");
@@ -588,12 +588,12 @@ namespace CalvaVan
 
             if (config.ContainsKey("i1s"))
             {
-                config["i1s"] = ((decimal.Parse(config["i1s"])) / 1000).ToString();
+                config["i1s"] = (decimal.Parse(config["i1s"]) / 1000).ToString();
             }
 
             if (config.ContainsKey("i2s"))
             {
-                config["i2s"] = ((decimal.Parse(config["i2s"])) / 1000).ToString();
+                config["i2s"] = (decimal.Parse(config["i2s"]) / 1000).ToString();
             }
 
             UpdateConfigControl(tbPINCode, config, "pin");
