@@ -221,16 +221,16 @@ namespace CalvaVan
 
         private void btnRelay1_Click(object sender, RoutedEventArgs e)
         {
-            int val = 0;
+            int relayState = 0;
             if (localStatus.ContainsKey("r1"))
             {
                 // Toggles from the last relay state the device reported. If "r1" is missing or
-                // cannot be parsed, val stays 0 and "1" is sent.
-                int.TryParse(localStatus["r1"], out val);
+                // cannot be parsed, relayState stays 0 and "1" is sent.
+                int.TryParse(localStatus["r1"], out relayState);
             }
 
             var config = new Dictionary<string, string>();
-            config["cmd_o1"] = val == 0 ? "1" : "0";
+            config["cmd_o1"] = relayState == 0 ? "1" : "0";
 
             OnSendData(this, config, false);
         }
