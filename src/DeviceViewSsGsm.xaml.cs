@@ -98,8 +98,8 @@ namespace CalvaVan
         {
             int res = 0;
             res |= (cbRelay.IsChecked == true) ? 0x1 : 0;
-            res |= (cbCall.IsChecked == true) ? 0x2 : 0;
-            res |= (cbSms.IsChecked == true) ? 0x4 : 0;
+            res |= (cbCall.IsChecked == true) ? (int)StFlags.CALL_ENABLE : 0;
+            res |= (cbSms.IsChecked == true) ? (int)StFlags.SMS_ENABLE : 0;
             res |= (cbAck.IsChecked == true) ? 0x8 : 0;
             return res;
         }
@@ -652,8 +652,8 @@ namespace CalvaVan
                             PhoneNumber = notification[0],
                             Name = (notification.Length >= 2) ? DecodeString(notification[1]) : "",
                             IsRelay = ((flags & 1) != 0),
-                            IsCall = ((flags & 2) != 0),
-                            IsSms = ((flags & 4) != 0),
+                            IsCall = ((flags & (int)StFlags.CALL_ENABLE) != 0),
+                            IsSms = ((flags & (int)StFlags.SMS_ENABLE) != 0),
                             IsAck = ((flags & 8) != 0)
                         });
                     }
