@@ -429,11 +429,11 @@ namespace CalvaVan
             if (type >= 0)
             {
                 string res = "-";
-                string inc = "";
+                string operatorText = "";
                 if (operatorName != null)
                 {
                     if (operatorName.Length > 0)
-                        inc = operatorName;
+                        operatorText = operatorName;
                     localStatus["modOp"] = operatorName;
                 }
                 if (type == 1)
@@ -456,7 +456,7 @@ namespace CalvaVan
                 }
                 localStatus["dconnp"] = type.ToString();
 
-                tbDataConnection.Text = res + " " + inc;
+                tbDataConnection.Text = res + " " + operatorText;
             }
             if (status.ContainsKey("psig"))
             {
