@@ -463,13 +463,13 @@ namespace CalvaVan
                 int intPsig;
                 if (int.TryParse(status["psig"], out intPsig))
                 {
-                    int t = 0;
+                    int connType = 0;
                     if (localStatus.ContainsKey("dconnp"))
-                        int.TryParse(localStatus["dconnp"], out t);
+                        int.TryParse(localStatus["dconnp"], out connType);
                     // Signal is shown as a percentage of the 0..31 range only while connected
                     // (type 2). For example, 31 gives 100% and 15 gives 48% after integer
                     // division.
-                    if (t == 2)
+                    if (connType == 2)
                         tbGSMSignal.Text = (intPsig * 100 / 31).ToString() + "%";
                     else
                         tbGSMSignal.Text = "-";
