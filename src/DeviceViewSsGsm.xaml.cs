@@ -353,12 +353,12 @@ namespace CalvaVan
             // Log is capped at 50K characters, or 100K while the user has a selection. When
             // exceeded it is trimmed to the newest four fifths of the cap; for example, 40960
             // characters remain from 50K.
-            int LOG_MAX_LENGTH = 50 * 1024;
+            int maxSize = 50 * 1024;
             if (tbLog.SelectionLength > 0)
-                LOG_MAX_LENGTH *= 2;
-            if (tbLog.Text.Length > LOG_MAX_LENGTH)
+                maxSize *= 2;
+            if (tbLog.Text.Length > maxSize)
             {
-                int start = tbLog.Text.Length - LOG_MAX_LENGTH / 5 * 4;
+                int start = tbLog.Text.Length - maxSize / 5 * 4;
                 string res = tbLog.Text.Remove(0, start);
                 tbLog.Clear();
                 tbLog.AppendText(res);
