@@ -16,11 +16,6 @@ namespace CalvaVan
     public partial class DeviceViewIrr8Wifi : DeviceViewAbstraction
     {
         private WifiSetupWindow wifiSetupDialog = null;
-        private readonly int[] testPeriodLimits = { 0, 30 * 1000, 60 * 1000, 2 * 60 * 1000, 3 * 60 * 1000, 5 * 60 * 1000, 10 * 60 * 1000, 60 * 60 * 1000, 12 * 60 * 60 * 1000, 24 * 60 * 60 * 1000 };
-        private readonly int[] baudRateLimits = { 1200, 2400, 4800, 9600, 19200, 28800, 38400, 57600, 115200, 230400 };
-        private readonly int[] dataBitLimits = { 8, 9 };
-        private readonly string[] parityValues = { "NONE", "ODD", "EVEN" };
-        private readonly int[] stopBitLimits = { 1, 2 };
         private ICommand startAtLogCommand;
 
         public DeviceViewIrr8Wifi()
