@@ -202,13 +202,13 @@ namespace CalvaVan
                     taskFactory.StartNew(() =>
                     {
                         Thread.Sleep(3000);
-                        var timeSinceLoadConfig = true;
+                        var isUpdateTime = true;
                         if( loadConfigTime != null ) {
                             // loadConfigTime is nullable; with no load recorded only a new edit
                             // keeps updates blocked.
-                            timeSinceLoadConfig = ((DateTime.UtcNow) - (loadConfigTime)).Value.TotalMilliseconds > 3000;
+                            isUpdateTime = ((DateTime.UtcNow) - (loadConfigTime)).Value.TotalMilliseconds > 3000;
                         }
-                        if (timeSinceLoadConfig)
+                        if (isUpdateTime)
                         {
                             AllowUpdateConfigUnlessEdited(btnProg);
                         }
