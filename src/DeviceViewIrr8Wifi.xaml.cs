@@ -417,15 +417,15 @@ namespace CalvaVan
             // indicator unchanged.
             for (int i = 0; i < images.Length; i++)
             {
-                var resultKey = string.Format("r{0}", (i + 1));
-                if (status.ContainsKey(resultKey))
+                var outputKey = string.Format("r{0}", (i + 1));
+                if (status.ContainsKey(outputKey))
                 {
-                    if (int.TryParse(status[resultKey], out var r))
+                    if (int.TryParse(status[outputKey], out var r))
                     {
                         Helper.SetImageFromResource(images[i], r != 0 ? "io_led_active.png" : "io_led_inactive.png");
                         texts[i].Foreground = r != 0 ? Brushes.White : Brushes.Black;
                         texts[i].SetBinding(FrameworkElement.ToolTipProperty, Translate.GetBindingValue(r != 0 ? "statusACTIVE" : "statusINACTIVE"));
-                        localStatus[resultKey] = status[resultKey];
+                        localStatus[outputKey] = status[outputKey];
                     }
                 }
             }
