@@ -694,8 +694,8 @@ namespace CalvaVan
         {
             var cfg = new FwUpdateSetupWindow.UpdateConfig();
 
-            var wifiSetup = new FwUpdateSetupWindow(cfg);
-            if (wifiSetup.ShowDialog() == true)
+            var fwUpdateDialog = new FwUpdateSetupWindow(cfg);
+            if (fwUpdateDialog.ShowDialog() == true)
             {
                 OnFirmwareUpdateRequest(product, version, cfg.UpdateType, cfg.Filename);
             }
