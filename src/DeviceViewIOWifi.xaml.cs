@@ -367,13 +367,13 @@ namespace CalvaVan
 
         public override void OnLog(string log)
         {
-            string log2 = null;
+            string nextLogBlock = null;
             int logMaxLen = 120;
             // Lines longer than 120 chars are split. The remainder is logged by the recursive call
             // at the end as its own timestamped line, so any length ends up as 120-char pieces.
             if (log.Length > logMaxLen)
             {
-                log2 = log.Substring(logMaxLen);
+                nextLogBlock = log.Substring(logMaxLen);
                 log = log.Substring(0, logMaxLen);
             }
             tbLog.AppendText(DateTime.Now.ToString("HH:mm:ss") + ": " + log + "\r\n");
@@ -391,10 +391,10 @@ namespace CalvaVan
                 // Trims from the front so the text drops to 4/5 of the limit rather than just
                 // under it, which avoids a trim on every line. For example, 51300 chars against a
                 // 51200 limit removes 51300 - 40960 = 10340 chars.
-                int tbLogInc = (tbLog.Text.Length - (logMax / 5 * 4));
-                var tmp = tbLog.Text.Remove(0, tbLogInc);
+                int removeSize = (tbLog.Text.Length - (logMax / 5 * 4));
+                var keptText = tbLog.Text.Remove(0, removeSize);
                 tbLog.Clear();
-                tbLog.AppendText(tmp);
+                tbLog.AppendText(keptText);
             }
             // Auto-scroll only when nothing is selected, so a selection the user is making is not
             // scrolled away.
@@ -403,9 +403,9 @@ namespace CalvaVan
                 tbLog.ScrollToEnd();
             }
 
-            if (log2 != null)
+            if (nextLogBlock != null)
             {
-                OnLog(log2);
+                OnLog(nextLogBlock);
             }
         }
 
