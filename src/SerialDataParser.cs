@@ -118,11 +118,11 @@ namespace CalvaVan
                                     // A value that itself holds '=' splits into more than two
                                     // parts and is dropped. DCFG below splits at the first '='
                                     // only and keeps such values.
-                                    var x = s.Substring(8).Split(new char[] { '=' });
-                                    if (x.Length == 2)
+                                    var statusKV = s.Substring(8).Split(new char[] { '=' });
+                                    if (statusKV.Length == 2)
                                     {
                                         ActivateSerialSetup();
-                                        SerialData.Status[x[0]] = x[1];
+                                        SerialData.Status[statusKV[0]] = statusKV[1];
                                     }
                                 }
                                 else
