@@ -54,10 +54,10 @@ namespace CalvaVan
                 SerialBuffer += data;
                 if (SerialBuffer.Contains("\n"))
                 {
-                    string[] splitedData = SerialBuffer.Split(new char[] { '\n' });
-                    for (int i = 0; i < splitedData.Length - 1; i++)
+                    string[] lines = SerialBuffer.Split(new char[] { '\n' });
+                    for (int i = 0; i < lines.Length - 1; i++)
                     {
-                        string s = splitedData[i].Trim();
+                        string s = lines[i].Trim();
                         {
                             // A reboot marker clears the pending log only on the first marker, so
                             // several boot lines in a row clear it once.
@@ -156,11 +156,11 @@ namespace CalvaVan
                             }
                         }
                     }
-                    if (splitedData.Length > 0)
+                    if (lines.Length > 0)
                     {
                         // Keeps exactly the text after the last newline, for example "a\nb\npar"
                         // leaves "par".
-                        SerialBuffer = SerialBuffer.Substring(SerialBuffer.Length - splitedData[splitedData.Length - 1].Length);
+                        SerialBuffer = SerialBuffer.Substring(SerialBuffer.Length - lines[lines.Length - 1].Length);
                     }
                 }
             }
