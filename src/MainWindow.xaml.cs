@@ -884,31 +884,31 @@ namespace CalvaVan
         /// </summary>
         private void SaveSettings(string lng, string comPort)
         {
-            Microsoft.Win32.RegistryKey CalvaVan = null;
+            Microsoft.Win32.RegistryKey regKey = null;
             try
             {
-                CalvaVan = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(SettingsPath, true);
+                regKey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(SettingsPath, true);
             }
             catch { }
-            if (CalvaVan == null)
+            if (regKey == null)
             {
                 try
                 {
-                    CalvaVan = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(SettingsPath);
+                    regKey = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(SettingsPath);
                 }
                 catch { }
             }
-            if (CalvaVan != null)
+            if (regKey != null)
             {
                 if (lng != null)
                 {
-                    CalvaVan.SetValue("Lng", lng, Microsoft.Win32.RegistryValueKind.String);
+                    regKey.SetValue("Lng", lng, Microsoft.Win32.RegistryValueKind.String);
                 }
                 if (comPort != null)
                 {
-                    CalvaVan.SetValue("COM", comPort, Microsoft.Win32.RegistryValueKind.String);
+                    regKey.SetValue("COM", comPort, Microsoft.Win32.RegistryValueKind.String);
                 }
-                CalvaVan.Close();
+                regKey.Close();
             }
         }
 
