@@ -278,7 +278,7 @@ namespace CalvaVan
             byte[] buffer = new byte[4096 * 16];
             int timeoutMs = 2000;
             int extraMs = 0;
-            int summaryErrCount = 0;
+            int refreshesSinceConfig = 0;
             // Starts timeoutMs in the past, so the first auto-refresh request goes out on the
             // first pass instead of after 2 s.
             DateTime lastStatusConfig = DateTime.UtcNow.AddMilliseconds(-timeoutMs);
@@ -727,11 +727,11 @@ namespace CalvaVan
                                     }
                                 }
                                 // Config is requested when there is no view yet, or every fourth
-                                // cycle via summaryErrCount, or after a password change, or during
+                                // cycle via refreshesSinceConfig, or after a password change, or during
                                 // a phone-number update, or on a forced refresh after a config
-                                // change. The || short-circuits, so summaryErrCount is counted up
+                                // change. The || short-circuits, so refreshesSinceConfig is counted up
                                 // only when a view exists.
-                                if (da == null || summaryErrCount++ >= 3 || isPwdSet || da.PhoneNumberUpdateState >= 0 || (isCfgUpdate && SerialDataParser.isConfigChanged))
+                                if (da == null || refreshesSinceConfig++ >= 3 || isPwdSet || da.PhoneNumberUpdateState >= 0 || (isCfgUpdate && SerialDataParser.isConfigChanged))
                                 {
                                     if (da == null || da.IsAllowUpdateConfig)
                                     {
@@ -751,7 +751,7 @@ namespace CalvaVan
                                                 getConfigFlag = true;
                                             }
                                         }
-                                        summaryErrCount = 0;
+                                        refreshesSinceConfig = 0;
                                     }
                                     if (da != null)
                                     {
