@@ -615,10 +615,10 @@ namespace CalvaVan
                                             // containing that text or a quote mark would break the
                                             // parse.
                                             var jsonLine = line.Substring(11).Replace("bssid:", "\"bssid\":").Replace(",ssid:", ",\"ssid\":\"").Replace(",rssi:", "\",\"rssi\":");
-                                            var tmp = ServiceStack.Text.JsonSerializer.DeserializeFromString<WifiSetupWindow.ScanResult>(jsonLine);
-                                            if (tmp != null)
+                                            var scanEntry = ServiceStack.Text.JsonSerializer.DeserializeFromString<WifiSetupWindow.ScanResult>(jsonLine);
+                                            if (scanEntry != null)
                                             {
-                                                scanResult.Add(tmp);
+                                                scanResult.Add(scanEntry);
                                             }
                                             lastScanReport = DateTime.UtcNow;
                                         }
