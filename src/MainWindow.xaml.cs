@@ -667,19 +667,19 @@ namespace CalvaVan
                                 // empty, so they never interleave with queued setup data.
                                 if (getStatusFlag || getConfigFlag)
                                 {
-                                    var st_cf = new Dictionary<string, string>();
+                                    var refreshRequest = new Dictionary<string, string>();
                                     if (getStatusFlag)
                                     {
-                                        st_cf["getStatus"] = "1";
+                                        refreshRequest["getStatus"] = "1";
                                         getStatusFlag = false;
                                     }
                                     if (getConfigFlag)
                                     {
-                                        st_cf["getConfig"] = "1";
+                                        refreshRequest["getConfig"] = "1";
                                         getConfigFlag = false;
                                     }
                                     var da = DevView as DeviceViewAbstraction;
-                                    DevView_SendDataEvent(da, st_cf, false);
+                                    DevView_SendDataEvent(da, refreshRequest, false);
                                 }
                             }
                         }
