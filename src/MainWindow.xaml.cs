@@ -870,9 +870,7 @@ namespace CalvaVan
             {
                 this.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Normal, new System.Windows.Threading.DispatcherOperationCallback((object o) =>
                 {
-                    var oo = (object[])o;
-                    String st = (String)oo[0];
-                    Log(st);
+                    Log((String)((object[])o)[0]);
                     return null;
                 }), new object[] { log });
             }
