@@ -1137,7 +1137,7 @@ namespace CalvaVan
 
             // The list is rebuilt and a selection chosen only when the set of ports changed, so
             // the user's choice survives the 500 ms refresh.
-            if (!ports.SequenceEqual(bakItems.ToList()))
+            if (!ports.SequenceEqual(bakItems))
             {
                 cbComPorts.Items.Clear();
                 foreach (var port in ports)
