@@ -39,8 +39,7 @@ namespace CalvaVan
             var openFileDialog = new OpenFileDialog();
             openFileDialog.DefaultExt = ".bin";
             openFileDialog.Filter = "Firmware file (.bin)|*.bin";
-            var dialogResult = openFileDialog.ShowDialog();
-            if (dialogResult == true)
+            if (openFileDialog.ShowDialog() == true)
             {
                 tbFilename.Text = openFileDialog.FileName;
             }
