@@ -21,19 +21,19 @@ namespace CalvaVan
         /// </summary>
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
-            object o = null;
+            object text = null;
 
-            Dictionary<string, string> t = C.Instance.LanguageDataProvider;
-            if (name != null && t.ContainsKey(name))
+            Dictionary<string, string> texts = C.Instance.LanguageDataProvider;
+            if (name != null && texts.ContainsKey(name))
             {
-                o = t[name];
+                text = texts[name];
             }
             else
             {
-                o = "<???>";
+                text = "<???>";
             }
 
-            return o;
+            return text;
         }
 
         /// <summary>
