@@ -397,18 +397,18 @@ namespace CalvaVan
         }
 
         /// <summary>
-        /// minTimeout is the setting of an output the device has not reported: "SW" for on/off, or a
+        /// defaultSetting is the setting of an output the device has not reported: "SW" for on/off, or a
         /// pulse time such as "1s".
         /// </summary>
-        protected void ShowOutputSetupWindow(int numOutputs, string minTimeout)
+        protected void ShowOutputSetupWindow(int numOutputs, string defaultSetting)
         {
             var config = new OutputSetupWindow.OutputSetupConfig
             {
                 NumRelays = numOutputs,
-                OutputSetting1 = LocalConfigValue("o1st", minTimeout),
-                OutputSetting2 = LocalConfigValue("o2st", minTimeout),
-                OutputSetting3 = LocalConfigValue("o3st", minTimeout),
-                OutputSetting4 = LocalConfigValue("o4st", minTimeout)
+                OutputSetting1 = LocalConfigValue("o1st", defaultSetting),
+                OutputSetting2 = LocalConfigValue("o2st", defaultSetting),
+                OutputSetting3 = LocalConfigValue("o3st", defaultSetting),
+                OutputSetting4 = LocalConfigValue("o4st", defaultSetting)
             };
             if (new OutputSetupWindow(config) { Owner = Window.GetWindow(this) }.ShowDialog() == true)
             {
