@@ -130,8 +130,8 @@ namespace CalvaVan
             UpdateConfigLocal(tbPnr3, config, "pnr3");
             UpdateConfigLocal(tbPnr4, config, "pnr4");
             UpdateConfigLocal(tbSMS, config, "smsFwdNr");
-            UpdateConfigLocal(tbRingTIme, config, "ringTime");
-            UpdateConfigLocal(tbCallTIme, config, "callTime");
+            UpdateConfigLocal(tbRingTime, config, "ringTime");
+            UpdateConfigLocal(tbCallTime, config, "callTime");
             UpdateConfigLocal(tbOutTime, config, "outActTime");
             UpdateConfigLocal(tbRelayTime, config, "relActTime");
             UpdateConfigLocal(tbBacklightSensitivity, config, "backlight");
@@ -547,8 +547,8 @@ namespace CalvaVan
             UpdateConfigControl(tbPnr3, config, "pnr3");
             UpdateConfigControl(tbPnr4, config, "pnr4");
             UpdateConfigControl(tbSMS, config, "smsFwdNr");
-            UpdateConfigControl(tbRingTIme, config, "ringTime");
-            UpdateConfigControl(tbCallTIme, config, "callTime");
+            UpdateConfigControl(tbRingTime, config, "ringTime");
+            UpdateConfigControl(tbCallTime, config, "callTime");
             UpdateConfigControl(tbOutTime, config, "outActTime");
             UpdateConfigControl(tbRelayTime, config, "relActTime");
             UpdateConfigControl(tbBacklightSensitivity, config, "backlight");
