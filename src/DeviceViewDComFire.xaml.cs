@@ -504,7 +504,7 @@ namespace CalvaVan
             {
                 int v;
                 int.TryParse(status["dpwd"], out v);
-                isDevicePasswordOK = v == 1 ? true : false;
+                isDevicePasswordOK = v == 1;
 
                 bool showDevicePassword = false;
                 if (!isDevicePasswordOK && tblPassword.Visibility == Visibility.Hidden)

@@ -757,7 +757,7 @@ namespace CalvaVan
                         labels[i].SetBinding(ToolTipProperty, Translate.GetBindingValue((val == 1) ? "statusAlarm" : ((val == 2) ? "statusReady" : "statusSabotage")));
                         localStatus[id] = status[id];
 
-                        ApplyPulseAnimation(images[i], (val == 1) ? true : false); // Alarm state
+                        ApplyPulseAnimation(images[i], val == 1); // Alarm state
                     }
                 }
             }
