@@ -1347,7 +1347,7 @@ namespace CalvaVan
 
         private void btnOutputSetup_MouseLeftButtonDown(object sender, MouseButtonEventArgs e)
         {
-            ShowOutputSetupWindow(2, "1s");  // number of outputs, minimal timeout
+            ShowOutputSetupWindow(2, "1s");  // number of outputs, default output setting
         }
 
 
